@@ -1,0 +1,124 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.ReactiveUI;
+using FCModHub.Converters;
+using FCModHub.ViewModels;
+using System;
+
+namespace FCModHub.Views;
+
+public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>
+{
+  public EditPresetDialog()
+  {
+    // Converters and templates are registered before InitializeComponent so the XAML can resolve
+    // them by key while it loads.
+    AddConverterResources();
+    AddTemplateResources();
+    InitializeComponent();
+  }
+
+  private void AddConverterResources()
+  {
+    Resources["StatusToIconConverter"] = new StatusToIconConverter();
+    Resources["StatusToColorConverter"] = new StatusToColorConverter();
+    Resources["StatusToNotFoundVisibilityConverter"] = new StatusToNotFoundVisibilityConverter();
+    Resources["ImagePathConverter"] = new ImagePathConverter
+    {
+      FallbackImage = "avares://FCModHub/Assets/default_logo_placeholder.png"
+    };
+  }
+
+  private void AddTemplateResources()
+  {
+    Resources["LogoItemTemplate"] = new FuncDataTemplate<object>((_, _) => BuildLogoItem());
+    Resources["AvailableOptionItemTemplate"] = new FuncDataTemplate<object>((_, _) => BuildAvailableOptionItem());
+  }
+
+  private Control BuildLogoItem()
+  {
+    var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+
+    var logo = new Image { Width = 24, Height = 24, VerticalAlignment = VerticalAlignment.Center };
+    logo.Bind(Image.SourceProperty, new Binding("LogoPath")
+    {
+      Converter = this.FindResource("ImagePathConverter") as IValueConverter
+    });
+    panel.Children.Add(logo);
+
+    var name = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+    name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+    // A resource observable keeps the foreground in step if the HubTextBrush resource changes
+    // after the item is built.
+    name.Bind(TextBlock.ForegroundProperty, name.GetResourceObservable("HubTextBrush"));
+    panel.Children.Add(name);
+
+    return panel;
+  }
+
+  private Control BuildAvailableOptionItem()
+  {
+    // A transparent background makes the whole padded area respond to pointer presses, not just
+    // the text glyphs.
+    var border = new Border
+    {
+      Background = Brushes.Transparent,
+      Padding = new Thickness(10, 0, 10, 0)
+    };
+    border.PointerPressed += AvailableOptionsItem_PointerPressed;
+
+    var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+    text.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+    text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("HubTextBrush"));
+    border.Child = text;
+
+    return border;
+  }
+
+  private void OnCardSelected(object? sender, SelectionChangedEventArgs e)
+  {
+    if (ViewModel?.SelectedCard != null && sender is ComboBox comboBox)
+    {
+      ViewModel._isTargetingAvailableCard = false;
+      comboBox.IsDropDownOpen = false;
+      // Clearing the selection lets the same entry be picked again and raise the event next time.
+      comboBox.SelectedItem = null;
+    }
+  }
+
+  private void AvailableOptionsItem_PointerPressed(object? sender, PointerPressedEventArgs e)
+  {
+    // Presses on items whose DataContext is not a HubOption are ignored.
+    if (sender is Control control && control.DataContext is EditPresetViewModel.HubOption option)
+    {
+      ViewModel!.SelectNewOption(option);
+    }
+  }
+
+  private void ModSelect_DropDownClosed(object? sender, EventArgs e)
+  {
+    if (ViewModel?.SelectedOption != null && sender is ComboBox comboBox)
+    {
+      // SelectedItem is null or not a string when the drop-down closes without a pick, so null is
+      // passed on.
+      ViewModel.SelectModByName(comboBox.SelectedItem as string);
+      comboBox.SelectedItem = null;
+    }
+  }
+
+  private void FetchAppInfo_Click(object? sender, RoutedEventArgs? e)
+  {
+    if (ViewModel?.SelectedOption != null)
+    {
+      ViewModel.FetchDisplayNameAndLogo(ViewModel.SelectedOption);
+    }
+  }
+}

@@ -1,0 +1,90 @@
+using System.IO;
+using System.Linq;
+using System.Reactive.Disposables;
+using Avalonia.Controls;
+using Avalonia.Platform.Storage;
+using Avalonia.ReactiveUI;
+using FCModHub.ViewModels;
+using ReactiveUI;
+
+namespace FCModHub.Views;
+
+public partial class SettingsDialog : ReactiveWindow<SettingsViewModel>
+{
+    /// <summary>
+    /// Settings window whose view model drives closing and the file and folder pickers through
+    /// interactions.
+    /// </summary>
+    public SettingsDialog()
+    {
+        InitializeComponent();
+
+        this.WhenActivated(disposables =>
+        {
+            // Without a view model at activation, no handlers are registered, so none of the
+            // interactions are answered.
+            if (ViewModel == null)
+            {
+                return;
+            }
+            
+            this.ViewModel.CloseDialogInteraction.RegisterHandler(interaction =>
+            {
+                // The interaction input becomes the dialog result returned to the caller of
+                // ShowDialog.
+                this.Close(interaction.Input);
+                interaction.SetOutput(System.Reactive.Unit.Default);
+            }).DisposeWith(disposables);
+
+            this.ViewModel.ShowOpenFileDialogInteraction.RegisterHandler(async interaction =>
+            {
+                var filePickerOptions = interaction.Input;
+                if (!string.IsNullOrEmpty(ViewModel.FifaModManagerPath))
+                {
+                    var directory = Path.GetDirectoryName(ViewModel.FifaModManagerPath);
+                    if (!string.IsNullOrEmpty(directory))
+                    {
+                        var folder = await StorageProvider.TryGetFolderFromPathAsync(directory);
+                        if (folder != null)
+                        {
+                            filePickerOptions.SuggestedStartLocation = folder;
+                        }
+                    }
+                    else
+                    {
+                        var file = await StorageProvider.TryGetFileFromPathAsync(ViewModel.FifaModManagerPath);
+                        if (file != null)
+                        {
+                            var parentFolder = await file.GetParentAsync();
+                            if (parentFolder != null)
+                            {
+                                filePickerOptions.SuggestedStartLocation = parentFolder;
+                            }
+                        }
+                    }
+                }
+                var selectedFiles = await StorageProvider.OpenFilePickerAsync(filePickerOptions);
+                // A cancelled picker yields null.
+                interaction.SetOutput(selectedFiles?.FirstOrDefault());
+            }).DisposeWith(disposables);
+
+            ViewModel.ShowOpenFolderDialogInteraction.RegisterHandler(async interaction =>
+            {
+                var openOptions = interaction.Input;
+                var selectedFolders = await StorageProvider.OpenFolderPickerAsync(openOptions);
+                interaction.SetOutput(selectedFolders?.FirstOrDefault());
+            }).DisposeWith(disposables);
+        });
+    }
+
+    protected override void OnClosing(WindowClosingEventArgs e)
+    {
+        // This also cancels a close requested through CloseDialogInteraction while saving is in
+        // progress.
+        if (ViewModel?.IsSavingSettings == true)
+        {
+            e.Cancel = true;
+        }
+        base.OnClosing(e);
+    }
+}
