@@ -60,7 +60,7 @@ public sealed record GameDefinition(int Edition)
             return match.Success && match.Groups[1].Value != Edition.ToString();
         });
 
-    internal string MigrateDefaultPath(string path, bool squad) =>
+    internal string MigrateDefaultPath(string path, bool squad = false) =>
         MigrateDefaultPath(path, squad, LocalData, WindowsTempRoot);
 
     internal string MigrateDefaultPath(string path, bool squad, string localData, string tempRoot)

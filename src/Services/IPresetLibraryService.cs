@@ -4,7 +4,7 @@ namespace FCModHub.Services
 {
     public interface IPresetLibraryService
     {
-        Task<Preset> LoadPresetAsync(string presetPath, IProgress<string> progress, CancellationToken cancellationToken = default);
+        Task<Preset?> LoadPresetAsync(string presetPath, IProgress<string>? progress = null, CancellationToken cancellationToken = default);
         Task<List<ModOption>> ProcessPresetAsync(Preset preset, Dictionary<string, Profile> activeProfiles, 
             IProgress<string> progress, CancellationToken cancellationToken = default);
         Task<List<string>> GetAvailablePresetsAsync();

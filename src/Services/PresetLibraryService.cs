@@ -503,7 +503,8 @@ public class PresetLibraryService : IPresetLibraryService
                 File.Move(temporaryPath, presetPath);
 
             // Bindings are committed only once the preset file sits under its visible name.
-            bindingTransaction?.Commit();
+            if (bindingTransaction != null)
+                await _recipeBindingStore!.CommitSaveAsync(bindingTransaction, cancellationToken);
         }
         catch
         {
@@ -513,7 +514,7 @@ public class PresetLibraryService : IPresetLibraryService
                 try { File.Delete(temporaryPath); } catch { }
             }
             if (bindingTransaction != null)
-                await bindingTransaction.RollbackAsync(CancellationToken.None);
+                await _recipeBindingStore!.AbortSaveAsync(bindingTransaction, CancellationToken.None);
             throw;
         }
     }

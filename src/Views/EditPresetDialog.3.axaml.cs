@@ -17,15 +17,6 @@ namespace FCModHub.Views;
 
 public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>
 {
-  public EditPresetDialog()
-  {
-    // Converters and templates are registered before InitializeComponent so the XAML can resolve
-    // them by key while it loads.
-    AddConverterResources();
-    AddTemplateResources();
-    InitializeComponent();
-  }
-
   private void AddConverterResources()
   {
     Resources["StatusToIconConverter"] = new StatusToIconConverter();
@@ -91,15 +82,6 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>
       comboBox.IsDropDownOpen = false;
       // Clearing the selection lets the same entry be picked again and raise the event next time.
       comboBox.SelectedItem = null;
-    }
-  }
-
-  private void AvailableOptionsItem_PointerPressed(object? sender, PointerPressedEventArgs e)
-  {
-    // Presses on items whose DataContext is not a HubOption are ignored.
-    if (sender is Control control && control.DataContext is EditPresetViewModel.HubOption option)
-    {
-      ViewModel!.SelectNewOption(option);
     }
   }
 

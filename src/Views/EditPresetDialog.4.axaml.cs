@@ -17,31 +17,6 @@ namespace FCModHub.Views;
 
 public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>, IDisposable
 {
-    public EditPresetDialog()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
-    /// Runs the apply command only on Enter, only when the window's DataContext is the edit view
-    /// model, and only when the view model's SeparatorLabel is non-blank. The check reads
-    /// vm.SeparatorLabel, not the text box, so an empty or whitespace label makes Enter do nothing.
-    /// </summary>
-    public void SeparatorLabelTextBox_KeyDown(object? sender, KeyEventArgs e)
-    {
-        if (e.Key == Key.Return || e.Key == Key.Enter)
-        {
-            if (DataContext is EditPresetViewModel vm)
-            {
-                var textBox = sender as TextBox;
-                if (textBox != null && !string.IsNullOrWhiteSpace(vm.SeparatorLabel))
-                {
-                    vm.ApplySeparatorLabelCommand.Execute(null);
-                }
-            }
-        }
-    }
-
     // Content of a single preset entry row.
     private Control BuildEntryRow()
     {

@@ -37,6 +37,10 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>, IDi
 
     public EditPresetDialog()
     {
+        // Converters and templates are registered before InitializeComponent so the XAML can resolve
+        // them by key while it loads.
+        AddConverterResources();
+        AddTemplateResources();
         InitializeComponent();
 
         this.WhenActivated(disposables =>
@@ -74,6 +78,12 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>, IDi
 
     private void AvailableOptionsItem_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
+        // Presses on items whose DataContext is not a HubOption are ignored.
+        if (sender is Control control && control.DataContext is EditPresetViewModel.HubOption hubOption)
+        {
+            ViewModel!.SelectNewOption(hubOption);
+        }
+
         if (e.GetCurrentPoint(sender as Control).Properties.IsRightButtonPressed)
         {
             if (DataContext is EditPresetViewModel vm)
@@ -100,7 +110,7 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>, IDi
         }
     }
 
-    private void SeparatorLabelTextBox_KeyDown(object? sender, KeyEventArgs e)
+    public void SeparatorLabelTextBox_KeyDown(object? sender, KeyEventArgs e)
     {
         if (e.Key == Key.Enter || e.Key == Key.Return)
         {
@@ -109,6 +119,17 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>, IDi
                 if (textBox.DataContext is ModOptionViewModel viewModel)
                 {
                     viewModel.Tag = textBox.Text ?? string.Empty;
+                }
+            }
+            // Runs the apply command only when the window's DataContext is the edit view model,
+            // and only when the view model's SeparatorLabel is non-blank. The check reads
+            // vm.SeparatorLabel, not the text box, so an empty or whitespace label skips the command.
+            if (DataContext is EditPresetViewModel vm)
+            {
+                var separatorTextBox = sender as TextBox;
+                if (separatorTextBox != null && !string.IsNullOrWhiteSpace(vm.SeparatorLabel))
+                {
+                    vm.ApplySeparatorLabelCommand.Execute(null);
                 }
             }
             // Handling the key stops the TextBox from inserting a newline, and focus returns to

@@ -14,7 +14,6 @@ namespace FCModHub.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow() => InitializeComponent();
     public MainWindow(MainWindowViewModel viewModel) : this() => DataContext = viewModel;
 
     /// <summary>

@@ -1,0 +1,7 @@
+namespace FCModHub.Models.Gameplay;
+
+public enum GameplayDataSource
+{
+    Online,
+    Cache
+}

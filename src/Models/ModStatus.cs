@@ -1,0 +1,9 @@
+namespace FCModHub.Models;
+
+public enum ModStatus
+{
+    Unknown,
+    Copied,
+    NotFound,
+    Error
+}

@@ -1,0 +1,7 @@
+namespace FCModHub.Models;
+
+public enum PresetExportFormat
+{
+    Yaml,
+    Json
+}

@@ -1,0 +1,10 @@
+namespace FCModHub.Models;
+
+public enum SourcePathResolutionMethod
+{
+    ExistingPath,
+    Marker,
+    CatalogueFingerprint,
+    SiblingSearch,
+    VersionDiscovery
+}

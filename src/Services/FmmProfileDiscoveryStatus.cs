@@ -1,0 +1,6 @@
+namespace FCModHub.Services;
+
+public enum FmmProfileDiscoveryStatus
+{
+    Ok
+}
