@@ -20,7 +20,7 @@ using DispatcherPriority = Avalonia.Threading.DispatcherPriority;
 
 namespace FCModHub.Views
 {
-    public class MergePresetsDialog : ReactiveWindow<MergePresetsViewModel>, IDisposable
+    public partial class MergePresetsDialog : ReactiveWindow<MergePresetsViewModel>, IDisposable
     {
         private PresetToMerge? _candidateDragItem;
         private PointerPressedEventArgs? _initialPointerArgsForDrag;
@@ -31,8 +31,6 @@ namespace FCModHub.Views
         private ScrollViewer? _scrollViewer;
         private ListBox? _selectedPresetsListBox;
         private bool _disposed;
-        internal ListBox? SelectedPresetsListBox;
-        internal Border? DropIndicatorLine;
 
         public MergePresetsDialog()
         {
@@ -504,25 +502,6 @@ namespace FCModHub.Views
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-        }
-
-        /// <summary>
-        /// Loads the XAML and then resolves the named controls. With loadXaml false, the lookups
-        /// may find nothing.
-        /// </summary>
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                    AvaloniaXamlLoader.Load(this);
-
-            {
-                var selectedPresetsListBox = this.FindNameScope()?.Find<ListBox>("SelectedPresetsListBox");
-                SelectedPresetsListBox = selectedPresetsListBox;
-            }
-            {
-                var dropIndicatorLine = this.FindNameScope()?.Find<Border>("DropIndicatorLine");
-                DropIndicatorLine = dropIndicatorLine;
-            }
         }
     }
 }

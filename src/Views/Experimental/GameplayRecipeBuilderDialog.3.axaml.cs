@@ -15,11 +15,6 @@ namespace FCModHub.Views.Experimental;
 
 public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipeBuilderViewModel>
 {
-    public GameplayRecipeBuilderDialog()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static IDataTemplate CreateDescriptionTemplate()
     {
         return new FuncDataTemplate<object>((_, _) => CreateWrappedText("Description"));

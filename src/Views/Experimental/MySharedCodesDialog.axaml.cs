@@ -10,7 +10,7 @@ using ReactiveUI;
 
 namespace FCModHub.Views.Experimental;
 
-public class MySharedCodesDialog : ReactiveWindow<MySharedCodesViewModel>
+public partial class MySharedCodesDialog : ReactiveWindow<MySharedCodesViewModel>
 {
     public MySharedCodesDialog()
     {
@@ -24,14 +24,6 @@ public class MySharedCodesDialog : ReactiveWindow<MySharedCodesViewModel>
                 .Subscribe(_ => Close())
                 .DisposeWith(disposables);
         });
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 
     protected override void OnClosed(EventArgs e)
