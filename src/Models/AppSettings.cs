@@ -11,7 +11,7 @@ public class AppSettings
     public string FcTempFolderPath { get; set; } = string.Empty;
     public string SquadFileLocationPath { get; set; } = string.Empty;
     public List<string> SelectedProfileNames { get; set; } = new();
-    public PresetExportFormat PresetExportFormat { get; set; } = PresetExportFormat.Yaml;
+    public PresetExportFormat PresetExportFormat { get; set; } = PresetExportFormat.Json;
     public bool CloseAppAfterFmmApply { get; set; }
     public bool DeleteModsOnFmmClear { get; set; }
     public bool UseDefaultFmmProfile { get; set; }
@@ -19,7 +19,7 @@ public class AppSettings
     public bool AutoClearTempFiles { get; set; }
     public bool DetectNewerSourceVersions { get; set; } = true;
     public bool AutoResolveRenamedSourceFolders { get; set; } = true;
-    public bool LinkModsIntoFmm { get; set; }
+    public bool LinkModsIntoFmm { get; set; } = true;
     public ExperimentalSettings Experimental { get; set; } = new();
 }
 

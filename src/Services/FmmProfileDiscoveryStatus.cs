@@ -2,5 +2,8 @@ namespace FCModHub.Services;
 
 public enum FmmProfileDiscoveryStatus
 {
-    Ok
+    Ok,
+    ExecutableNotFound,
+    JsonNotFound,
+    JsonUnreadable
 }

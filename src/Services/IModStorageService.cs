@@ -11,7 +11,7 @@ public interface IModStorageService
     /// <summary>
     /// Chooses between the Source and Staged roots for this profile.
     /// </summary>
-    ModContentRoot ResolveContentRoot(Profile profile);
+    ModContentRoot? ResolveContentRoot(Profile profile);
 
     string GetStagedRoot(Profile profile);
 
