@@ -24,7 +24,7 @@ namespace FCModHub.Services
         public bool IsAvailable => Clipboard != null;
 
         public Task<string?> GetTextAsync() =>
-            Clipboard?.GetTextAsync() ?? throw new InvalidOperationException("Clipboard is not available.");
+            Clipboard?.TryGetTextAsync() ?? throw new InvalidOperationException("Clipboard is not available.");
 
         public Task SetTextAsync(string text) =>
             Clipboard?.SetTextAsync(text) ?? throw new InvalidOperationException("Clipboard is not available.");
