@@ -261,7 +261,7 @@ public sealed class GameplayRecipeDraftService : IGameplayRecipeDraftService
         var result = new List<GameplayPresetRowIdentity>(
             existingCount + insertedCount);
         var selectedCreatorCatalogueNames = new HashSet<string>(
-            request.SelectedCreatorCatalogueNames ?? Array.Empty<string>(),
+            request.SelectedCreatorCatalogueNames ?? Enumerable.Empty<string>(),
             StringComparer.OrdinalIgnoreCase);
         var removedRows = new HashSet<int>(removedRowIndices);
         for (var oldIndex = 0; oldIndex < existingCount; oldIndex++)

@@ -93,14 +93,15 @@ public sealed class GameplayRecipeEditorGuard
                 .RevalidateBindingAsync(context.SelectedProfile, binding, cancellationToken)
                 .ConfigureAwait(false);
             var matchesLoadedRelease = BindingMatchesRelease(binding, context.Release);
-            // A file verified on disk still counts only as RecipeFileUnverified unless it matches
-            // the loaded release, the recipe ID and an entry of this recipe.
+            // A file verified on disk still counts only as a SelectedCreator row, not an Incoming
+            // recipe row, unless it matches the loaded release, the recipe ID and an entry of this
+            // recipe.
             var bindingAllowed = matchesLoadedRelease &&
                                  string.Equals(binding.RecipeId, context.Recipe.RecipeId, StringComparison.Ordinal) &&
                                  recipeEntries.ContainsKey(binding.OptionId);
             var kind = bindingAllowed
-                ? GameplayPresetRowKind.VerifiedRecipe
-                : GameplayPresetRowKind.RecipeFileUnverified;
+                ? GameplayPresetRowKind.Incoming
+                : GameplayPresetRowKind.SelectedCreator;
             // The indexer cannot miss, because bindingAllowed already required the key.
             var requiredForOverlay = bindingAllowed && recipeEntries[binding.OptionId].Required;
             identities.Add(new GameplayPresetRowIdentity(
@@ -112,8 +113,8 @@ public sealed class GameplayRecipeEditorGuard
 
             if (!current.IsVerified || !matchesLoadedRelease)
             {
-                // A path failure keeps the binding and reports an Error. Other failed checks drop
-                // the binding with a Warning. A verified file from another release keeps its
+                // A path failure keeps the binding and reports a Blocked issue. Other failed checks
+                // drop the binding with a Warning. A verified file from another release keeps its
                 // binding with a Warning.
                 var removeInvalidOwnership = current.Status == GameplayRecipeFileStatus.InvalidRelativePath;
                 if (!removeInvalidOwnership && !current.IsVerified)
@@ -123,7 +124,7 @@ public sealed class GameplayRecipeEditorGuard
                 guardIssues.Add(new GameplayValidationIssue(
                     "editor_binding_unverified",
                     removeInvalidOwnership
-                        ? GameplayValidationSeverity.Error
+                        ? GameplayValidationSeverity.Blocked
                         : GameplayValidationSeverity.Warning,
                     matchesLoadedRelease
                         ? current.Detail ?? $"'{row.Name}' could not be verified again."
@@ -138,13 +139,13 @@ public sealed class GameplayRecipeEditorGuard
             editedPreset,
             context.LatestResolution,
             identities,
-            editorSave: true)
+            SettingsAcknowledged: true)
         {
             SelectedCreatorCatalogueNames = context.SelectedCreatorCatalogueNames
         });
 
         // Only these structural codes keep the validator's severity. guardIssues bypass this step,
-        // so the Error for an invalid path survives.
+        // so the Blocked issue for an invalid path survives.
         var demoted = validation.Issues.Select(issue => IsHardMetadataFailure(issue.Code)
             ? issue
             : issue with { Severity = GameplayValidationSeverity.Warning });

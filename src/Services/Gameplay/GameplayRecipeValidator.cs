@@ -519,7 +519,7 @@ public sealed class GameplayRecipeValidator : IGameplayRecipeValidator
                 ? GameplayValidationSeverity.Warning
                 : GameplayValidationSeverity.Blocked,
             rule.Message,
-            ruleId: rule.RuleId));
+            RuleId: rule.RuleId));
 
     private static GameplayValidationIssue Blocked(
         string code,

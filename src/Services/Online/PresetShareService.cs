@@ -53,6 +53,7 @@ public sealed class PresetShareService : IPresetShareService
             var operationId = Guid.NewGuid();
             var uploadSnapshot = SharingContract.SerializeCreateRequest(new ShareCreateRequest
             {
+                SchemaVersion = SharingContract.SchemaVersion,
                 OperationId = operationId, RevocationHash = SharingContract.HashRevocationSecret(secret),
                 Preset = request
             });
@@ -223,7 +224,7 @@ public sealed class PresetShareService : IPresetShareService
             var changed = CheckCurrent(context);
             if (changed is not null) return OnlineResult<bool>.Failure(changed);
             var result = await _transport.SendAsync<bool>(new(context.Address, HttpMethod.Delete,
-                "v1/presets/" + operation.Receipt.Code, RevocationSecret: operation.RevocationSecret), linked.Token).ConfigureAwait(false);
+                "v1/presets/" + operation.Receipt.Code, BearerToken: operation.RevocationSecret), linked.Token).ConfigureAwait(false);
             if (!result.IsSuccess) return result;
             changed = CheckCurrent(context);
             if (changed is not null) return OnlineResult<bool>.Failure(changed);
@@ -327,7 +328,7 @@ public sealed class PresetShareService : IPresetShareService
         var state = operation.Revoked ? ShareOperationState.Revoked
             : operation.Receipt is null ? PendingRetryExpired(operation)
                 ? ShareOperationState.Expired : ShareOperationState.Pending
-            : operation.Receipt.ExpiresAt <= _utcNow() ? ShareOperationState.Expired : ShareOperationState.Active;
+            : operation.Receipt.ExpiresAt <= _utcNow() ? ShareOperationState.Expired : ShareOperationState.Shared;
         return new(operation.OperationId, snapshot.Preset.Name, operation.Receipt?.Code,
             operation.Receipt?.CreatedAt, operation.Receipt?.ExpiresAt, state);
     }
