@@ -6,7 +6,7 @@ namespace FCModHub.Services
     {
         Task<Preset?> LoadPresetAsync(string presetPath, IProgress<string>? progress = null, CancellationToken cancellationToken = default);
         Task<List<ModOption>> ProcessPresetAsync(Preset preset, Dictionary<string, Profile> activeProfiles, 
-            IProgress<string> progress, CancellationToken cancellationToken = default);
+            IProgress<string>? progress = null, CancellationToken cancellationToken = default);
         Task<List<string>> GetAvailablePresetsAsync();
         
         /// <summary>

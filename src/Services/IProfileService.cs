@@ -19,6 +19,12 @@ namespace FCModHub.Services
         /// </summary>
         Task<IEnumerable<ModOption>> GetModOptionsAsync(string profileId);
         Task<bool> IsProfileConfigurationRequiredAsync(Profile profile);
+
+        /// <summary>
+        /// For a profile that needs configuration: true when its saved SourcePath is an existing
+        /// folder, so it can be kept without asking for a folder again.
+        /// </summary>
+        bool TryAutoAssignProfileOptionsFromSource(Profile profile);
         IEnumerable<Profile> GetActiveProfiles();
         IEnumerable<Profile> GetSortedProfiles();
         

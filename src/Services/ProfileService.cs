@@ -401,6 +401,22 @@ public class ProfileService : IProfileService
         }
     }
 
+    public bool TryAutoAssignProfileOptionsFromSource(Profile profile)
+    {
+        if (string.IsNullOrWhiteSpace(profile.SourcePath) || !Directory.Exists(profile.SourcePath))
+        {
+            return false;
+        }
+
+        _logger.LogInformation(
+            "Profile '{ProfileName}' keeps its saved source folder {SourcePath}.",
+            profile.Name,
+            _pathService.GetRelativePathForLogging(profile.SourcePath)
+        );
+
+        return true;
+    }
+
     public IEnumerable<Profile> GetActiveProfiles()
     {
         var activeProfiles = new List<Profile>();

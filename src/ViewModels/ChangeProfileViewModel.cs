@@ -87,7 +87,7 @@ public class ChangeProfileViewModel : ViewModelBase
         // Define the CanExecute IObservable<bool> for RefreshActiveProfilesCommand
         IObservable<bool> canRefreshProfiles = this.WhenAnyValue(
             x => x.AvailableProfiles, // Trigger when collection reference changes
-            _ => AvailableProfiles.Any(p => p.IsSelected && !string.IsNullOrWhiteSpace(p.Profile.SourcePath)) // Check if any profile is selected AND HAS A SOURCE PATH
+            selector: _ => AvailableProfiles.Any(p => p.IsSelected && !string.IsNullOrWhiteSpace(p.Profile.SourcePath)) // Check if any profile is selected AND HAS A SOURCE PATH
         );
 
         // This check repeats the predicate in the refresh method's filter. If one changes, the

@@ -201,6 +201,16 @@ namespace FCModHub.ViewModels
 
         public bool HasGameplayValidationError => !string.IsNullOrWhiteSpace(GameplayValidationErrorMessage);
 
+        private string _separatorLabel = string.Empty;
+        /// <summary>
+        /// The label ApplySeparatorLabelCommand writes as the Tag of the selected separator rows.
+        /// </summary>
+        public string SeparatorLabel
+        {
+            get => _separatorLabel;
+            set => this.RaiseAndSetIfChanged(ref _separatorLabel, value);
+        }
+
         // Commands
         public ReactiveCommand<Unit, Preset> SaveCommand { get; }
         public ReactiveCommand<Unit, Preset> SaveAsCommand { get; }
@@ -211,6 +221,11 @@ namespace FCModHub.ViewModels
         public ReactiveCommand<Unit, Unit> ClearSearchTextCommand { get; private set; }
         public ReactiveCommand<Unit, Unit> SmartSearchCommand { get; }
         public ReactiveCommand<Unit, Unit> ReplaceModCommand { get; }
+        /// <summary>
+        /// Typed as ICommand so the view's Execute(null) runs it at once; a ReactiveCommand's own
+        /// Execute does nothing until its observable is subscribed.
+        /// </summary>
+        public System.Windows.Input.ICommand ApplySeparatorLabelCommand { get; }
 
         private ReactiveCommand<(ModOptionViewModel DraggedItem, int TargetIndex), Unit>? _moveOptionCommand;
         /// <summary>
@@ -264,6 +279,7 @@ namespace FCModHub.ViewModels
             }, isSearchTextValid);
 
             AddNativeSeparatorCommand = ReactiveCommand.Create(AddNativeSeparatorToPreset);
+            ApplySeparatorLabelCommand = ReactiveCommand.Create(ApplySeparatorLabel);
 
             // Smart search commands
             var notFoundModObservable = this.WhenAnyValue(x => x.SelectedNotFoundMod)
@@ -1214,6 +1230,47 @@ namespace FCModHub.ViewModels
             var separatorOption = CreateNativeSeparatorOption();
             CurrentPresetOptions.Insert(GetPresetInsertionIndex(), new ModOptionViewModel(separatorOption));
             UpdatePriorityNumbers();
+        }
+
+        private void ApplySeparatorLabel()
+        {
+            foreach (var separatorRow in SelectedItemsFromListBox.OfType<ModOptionViewModel>().Where(vm => vm.IsSeparator))
+            {
+                separatorRow.Tag = SeparatorLabel;
+            }
+        }
+
+        /// <summary>
+        /// Makes the catalogue entry with exactly this name the selected available option, the
+        /// replacement ReplaceModCommand puts in place of SelectedNotFoundMod, as smart search
+        /// selects its best match. A null or unknown name changes nothing.
+        /// </summary>
+        public void SelectModByName(string? name)
+        {
+            var option = AvailableModOptions.FirstOrDefault(opt => opt.Name == name);
+            if (option == null)
+            {
+                return;
+            }
+
+            SelectedAvailableOption = option;
+            SelectedAvailableOptionsFromListBox.Clear();
+            SelectedAvailableOptionsFromListBox.Add(option);
+        }
+
+        /// <summary>
+        /// Switches Mod(s) Source to the profile of the row's modder, so the picker shows that
+        /// profile's display name and logo and the catalogue is that profile's. A row without a
+        /// modder, or a modder without a profile, changes nothing.
+        /// </summary>
+        public async void FetchDisplayNameAndLogo(ModOptionViewModel option)
+        {
+            if (string.IsNullOrWhiteSpace(option.Modder))
+            {
+                return;
+            }
+
+            await EnsureProfileForModderAsync(option.Modder);
         }
 
         private void ClearSmartSearchContext()

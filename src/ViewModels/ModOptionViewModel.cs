@@ -77,6 +77,11 @@ namespace FCModHub.ViewModels
         public string DisplayLabel => IsSeparator ? (Tag ?? string.Empty) : Name;
 
         /// <summary>
+        /// The mod row shows a busy bar in place of its name while this is true.
+        /// </summary>
+        public bool IsBusy { get; set; }
+
+        /// <summary>
         /// Numeric mods-folder priority; separators keep 0.
         /// </summary>
         public int PriorityNumber

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using FCModHub.Models;
@@ -349,6 +350,9 @@ public class RefreshProfilesViewModel : ViewModelBase
                 await _sourcePathResolutionService.MigrateSourceIdentityAsync(
                     profileViewModel.Profile,
                     originalSourcePath);
+                // The refresh saved the profile before the migration added the old folder to
+                // SourcePathHistory, so it is saved again to keep that history.
+                await _profileService.SaveProfileAsync(profileViewModel.Profile);
             }
 
             ApplyRefreshResult(profileViewModel, result);

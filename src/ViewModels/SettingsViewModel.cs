@@ -212,6 +212,11 @@ public class SettingsViewModel : ViewModelBase
     public ReactiveCommand<Unit, Unit> BrowseFifaModManagerPathCommand { get; }
     public ReactiveCommand<Unit, Unit> ResetFmmPathCommand { get; }
     public ReactiveCommand<Unit, Unit> BrowseFcGameFolderCommand { get; }
+    /// <summary>
+    /// Only a signal: the dialog answers it with its own folder picker that opens at the current
+    /// game folder and writes the choice to FcGameFolderPath.
+    /// </summary>
+    public ReactiveCommand<Unit, Unit> BrowseInstallPathCommand { get; }
     public ReactiveCommand<Unit, Unit> DetectFcGameFolderCommand { get; }
     public ReactiveCommand<Unit, Unit> BrowseLiveEditorPathCommand { get; }
     public ReactiveCommand<Unit, Unit> DetectLiveEditorPathCommand { get; }
@@ -339,6 +344,8 @@ public class SettingsViewModel : ViewModelBase
                 _logger.LogError("Failed to open folder selection dialog. See logs for details.");
             }
         });
+
+        BrowseInstallPathCommand = ReactiveCommand.Create(() => { });
 
         DetectFcGameFolderCommand = ReactiveCommand.Create(() =>
         {

@@ -106,6 +106,9 @@ public partial class ChangeProfileDialog : ReactiveWindow<ChangeProfileViewModel
                     return;
             }
 
+            // The card is the toggle (its check box only shows the state), so the press flips
+            // IsSelected first: the selection handler reads the new state.
+            selectableVm.IsSelected = !selectableVm.IsSelected;
             // ReactiveCommand.Execute() returns a cold observable, so the command runs only once
             // something subscribes to it.
             selectableVm.ToggleSelectionCommand.Execute().Subscribe();

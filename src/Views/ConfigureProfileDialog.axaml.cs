@@ -35,7 +35,7 @@ public partial class ConfigureProfileDialog : ReactiveWindow<ConfigureProfileVie
         });
     }
 
-    private async Task DoShowFolderPickerDialogAsync(InteractionContext<FolderPickerOpenOptions, IStorageFolder?> interaction)
+    private async Task DoShowFolderPickerDialogAsync(IInteractionContext<FolderPickerOpenOptions, IStorageFolder?> interaction)
     {
         IReadOnlyList<IStorageFolder> result = await StorageProvider.OpenFolderPickerAsync(interaction.Input);
         // A cancelled picker returns no folders; null tells the view model nothing was chosen.

@@ -36,7 +36,7 @@ namespace FCModHub.Views
 
             // Window settings
             Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://FCModHub/Assets/FCModHub.ico")));
-            this.Bind(TitleProperty, new Binding("WindowTitle"));
+            this.Bind(TitleProperty, new Binding("DialogTitle"));
             BindResource(this, BackgroundProperty, "HubBackgroundBrush");
             Width = 1400;
             Height = 800;
@@ -156,8 +156,8 @@ namespace FCModHub.Views
             sourcePanel.Children.Add(sourceLabel);
 
             var sourceComboBox = new ComboBox { Width = 442 };
-            sourceComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("ModSources"));
-            sourceComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedModSource"));
+            sourceComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableProfiles"));
+            sourceComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedProfile"));
             sourceComboBox.ItemTemplate = CreateModSourceItemTemplate();
             sourcePanel.Children.Add(sourceComboBox);
 
@@ -188,7 +188,7 @@ namespace FCModHub.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 4, 0)
             };
-            clearSearchButton.Bind(Button.CommandProperty, new Binding("ClearSearchCommand"));
+            clearSearchButton.Bind(Button.CommandProperty, new Binding("ClearSearchTextCommand"));
             clearSearchButton.Bind(IsVisibleProperty, new Binding("SearchText") { Converter = StringConverters.IsNotNullOrEmpty });
             BindResource(clearSearchButton, TemplatedControl.ForegroundProperty, "HubMutedBrush");
             searchBox.InnerRightContent = clearSearchButton;
@@ -201,13 +201,13 @@ namespace FCModHub.Views
                 Margin = new Thickness(0, 4, 0, 0)
             };
             BindResource(warningBorder, Border.BackgroundProperty, "HubWarningSurfaceBrush");
-            warningBorder.Bind(IsVisibleProperty, new Binding("SourceWarningMessage") { Converter = StringConverters.IsNotNullOrEmpty });
+            warningBorder.Bind(IsVisibleProperty, new Binding("SmartSearchStatusMessage") { Converter = StringConverters.IsNotNullOrEmpty });
             var warningText = new TextBlock
             {
                 FontSize = 11,
                 TextWrapping = TextWrapping.Wrap
             };
-            warningText.Bind(TextBlock.TextProperty, new Binding("SourceWarningMessage"));
+            warningText.Bind(TextBlock.TextProperty, new Binding("SmartSearchStatusMessage"));
             BindResource(warningText, TextBlock.ForegroundProperty, "HubTextBrush");
             warningBorder.Child = warningText;
             searchPanel.Children.Add(warningBorder);
@@ -246,8 +246,8 @@ namespace FCModHub.Views
                 BorderThickness = new Thickness(1)
             };
             Grid.SetRow(availableListBox, 0);
-            availableListBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableOptions"));
-            availableListBox.Bind(ListBox.SelectedItemsProperty, new Binding("SelectedAvailableOptions"));
+            availableListBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredAvailableOptions"));
+            availableListBox.Bind(ListBox.SelectedItemsProperty, new Binding("SelectedAvailableOptionsFromListBox"));
             availableListBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedAvailableOption"));
             BindResource(availableListBox, TemplatedControl.BackgroundProperty, "HubSurfaceBrush");
             BindResource(availableListBox, TemplatedControl.BorderBrushProperty, "HubBorderBrush");
@@ -266,7 +266,7 @@ namespace FCModHub.Views
             Grid.SetRow(detailsBorder, 1);
             BindResource(detailsBorder, Border.BackgroundProperty, "HubSurfaceBrush");
             BindResource(detailsBorder, Border.BorderBrushProperty, "HubBorderBrush");
-            detailsBorder.Bind(IsVisibleProperty, new Binding("HasSelectedAvailableOption"));
+            detailsBorder.Bind(IsVisibleProperty, new Binding("IsAvailableOptionsDetailsPanelVisible"));
             availableGrid.Children.Add(detailsBorder);
 
             var detailsGrid = new Grid { RowDefinitions = new RowDefinitions("Auto,*") };
@@ -292,10 +292,10 @@ namespace FCModHub.Views
                 Margin = new Thickness(0, 2, 0, 0)
             };
             BindResource(detailsTitle, TextBlock.ForegroundProperty, "HubPrimaryBrush");
-            detailsTitle.Bind(IsVisibleProperty, new Binding("SelectedAvailableOption.DisplayName") { Converter = StringConverters.IsNotNullOrEmpty });
+            detailsTitle.Bind(IsVisibleProperty, new Binding("SelectedAvailableOption.DisplayLabel") { Converter = StringConverters.IsNotNullOrEmpty });
             detailsTitle.Inlines!.Add(new Run("📋 "));
             var detailsTitleRun = new Run();
-            detailsTitleRun.Bind(Run.TextProperty, new Binding("SelectedAvailableOption.DisplayName") { FallbackValue = "" });
+            detailsTitleRun.Bind(Run.TextProperty, new Binding("SelectedAvailableOption.DisplayLabel") { FallbackValue = "" });
             detailsTitle.Inlines.Add(detailsTitleRun);
             detailsHeaderPanel.Children.Add(detailsTitle);
 
@@ -307,13 +307,13 @@ namespace FCModHub.Views
                 Margin = new Thickness(0, 2, 0, 0)
             };
             BindResource(detailsSubtitle, TextBlock.ForegroundProperty, "HubMutedBrush");
-            detailsSubtitle.Bind(TextBlock.TextProperty, new Binding("SelectedAvailableOption.Subtitle") { FallbackValue = "" });
-            detailsSubtitle.Bind(IsVisibleProperty, new Binding("SelectedAvailableOption.Subtitle") { Converter = StringConverters.IsNotNullOrEmpty });
+            detailsSubtitle.Bind(TextBlock.TextProperty, new Binding("SelectedAvailableOption.Modder") { FallbackValue = "" });
+            detailsSubtitle.Bind(IsVisibleProperty, new Binding("SelectedAvailableOption.Modder") { Converter = StringConverters.IsNotNullOrEmpty });
             detailsHeaderPanel.Children.Add(detailsSubtitle);
 
             var descriptionBorder = new Border { Padding = new Thickness(15) };
             Grid.SetRow(descriptionBorder, 1);
-            descriptionBorder.Bind(IsVisibleProperty, new Binding("HasSelectedOptionDescription"));
+            descriptionBorder.Bind(IsVisibleProperty, new Binding("IsAvailableOptionsDetailsPanelExpanded"));
             detailsGrid.Children.Add(descriptionBorder);
 
             var descriptionScroll = new ScrollViewer
@@ -333,7 +333,7 @@ namespace FCModHub.Views
                 TextWrapping = TextWrapping.Wrap,
                 LineHeight = 18
             };
-            optionDescription.Bind(TextBlock.TextProperty, new Binding("SelectedAvailableOption.Description") { FallbackValue = "No description available" });
+            optionDescription.Bind(TextBlock.TextProperty, new Binding("SelectedAvailableOption.Comment") { FallbackValue = "No description available" });
             BindResource(optionDescription, TextBlock.ForegroundProperty, "HubMutedBrush");
             descriptionScroll.Content = optionDescription;
 
@@ -352,10 +352,10 @@ namespace FCModHub.Views
                 Margin = new Thickness(0, 0, 0, 5),
                 Width = 70
             };
-            swapButton.Bind(Button.CommandProperty, new Binding("SwapOptionCommand"));
+            swapButton.Bind(Button.CommandProperty, new Binding("ReplaceModCommand"));
             ToolTip.SetTip(swapButton, "Replace selected not-found mod with chosen replacement");
             BindResource(swapButton, TemplatedControl.BackgroundProperty, "HubWarningSurfaceBrush");
-            swapButton.Bind(IsVisibleProperty, new Binding("IsSwapAvailable"));
+            swapButton.Bind(IsVisibleProperty, new Binding("IsSmartSearchButtonVisible"));
             swapButton.Styles.Add(DisabledIconStyle());
             swapButton.Styles.Add(PresenterBackgroundStyle(x => x.OfType<Button>().Not(y => y.Class("accent")).Class(":pointerover").Template().OfType<ContentPresenter>(), "HubWarningSurfaceBrush"));
             swapButton.Styles.Add(PresenterBackgroundStyle(x => x.OfType<Button>().Not(y => y.Class("accent")).Class(":pressed").Template().OfType<ContentPresenter>(), "HubWarningSurfaceBrush"));
@@ -390,7 +390,7 @@ namespace FCModHub.Views
             addButton.Bind(Button.CommandProperty, new Binding("AddOptionCommand"));
             ToolTip.SetTip(addButton, "Add selected option(s) to preset");
             BindResource(addButton, TemplatedControl.BackgroundProperty, "HubSelectedBrush");
-            addButton.Bind(IsVisibleProperty, new Binding("!IsSwapAvailable"));
+            addButton.Bind(IsVisibleProperty, new Binding("!IsSmartSearchButtonVisible"));
             addButton.Styles.Add(DisabledIconStyle());
             addButton.Styles.Add(new Style(x => x.OfType<Button>().Class(":pointerover"))
             {
@@ -409,11 +409,11 @@ namespace FCModHub.Views
                 Height = 30,
                 Padding = new Thickness(0)
             };
-            separatorButton.Bind(Button.CommandProperty, new Binding("AddSeparatorCommand"));
+            separatorButton.Bind(Button.CommandProperty, new Binding("AddNativeSeparatorCommand"));
             ToolTip.SetTip(separatorButton, "Add a native FIFA Mod Manager separator");
             BindResource(separatorButton, TemplatedControl.BackgroundProperty, "HubSurfaceBrush");
             BindResource(separatorButton, TemplatedControl.BorderBrushProperty, "HubPrimaryBrush");
-            separatorButton.Bind(IsVisibleProperty, new Binding("!IsSwapAvailable"));
+            separatorButton.Bind(IsVisibleProperty, new Binding("!IsSmartSearchButtonVisible"));
             var separatorContent = new StackPanel
             {
                 Spacing = 0,
@@ -467,8 +467,8 @@ namespace FCModHub.Views
                 Margin = new Thickness(5, 0, 0, 0)
             };
             Grid.SetColumn(currentOptionsListBox, 2);
-            currentOptionsListBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("CurrentOptions"));
-            currentOptionsListBox.Bind(ListBox.SelectedItemsProperty, new Binding("SelectedCurrentOptions"));
+            currentOptionsListBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("CurrentPresetOptions"));
+            currentOptionsListBox.Bind(ListBox.SelectedItemsProperty, new Binding("SelectedItemsFromListBox"));
             BindResource(currentOptionsListBox, TemplatedControl.BackgroundProperty, "HubSurfaceBrush");
             BindResource(currentOptionsListBox, TemplatedControl.BorderBrushProperty, "HubBorderBrush");
             DragDrop.SetAllowDrop(currentOptionsListBox, true);
@@ -503,11 +503,11 @@ namespace FCModHub.Views
             Grid.SetColumn(reorderPanel, 3);
             listsGrid.Children.Add(reorderPanel);
 
-            var moveUpButton = CreateReorderButton("MoveUpCommand", "Move selected option up", "M0,5 L5,0 L10,5 Z");
+            var moveUpButton = CreateReorderButton("MoveOptionUpCommand", "Move selected option up", "M0,5 L5,0 L10,5 Z");
             moveUpButton.Margin = new Thickness(0, 0, 0, 5);
             reorderPanel.Children.Add(moveUpButton);
 
-            var moveDownButton = CreateReorderButton("MoveDownCommand", "Move selected option down", "M0,0 L5,5 L10,0 Z");
+            var moveDownButton = CreateReorderButton("MoveOptionDownCommand", "Move selected option down", "M0,0 L5,5 L10,0 Z");
             reorderPanel.Children.Add(moveDownButton);
 
             // Row 3: validation and actions
@@ -529,9 +529,9 @@ namespace FCModHub.Views
             Grid.SetRow(validationBorder, 0);
             BindResource(validationBorder, Border.BackgroundProperty, "HubDangerSurfaceBrush");
             BindResource(validationBorder, Border.BorderBrushProperty, "HubDangerBrush");
-            validationBorder.Bind(IsVisibleProperty, new Binding("HasValidationError"));
+            validationBorder.Bind(IsVisibleProperty, new Binding("HasGameplayValidationError"));
             var validationText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            validationText.Bind(TextBlock.TextProperty, new Binding("ValidationError"));
+            validationText.Bind(TextBlock.TextProperty, new Binding("GameplayValidationErrorMessage"));
             BindResource(validationText, TextBlock.ForegroundProperty, "HubDangerBrush");
             AutomationProperties.SetAutomationId(validationText, "GameplayEditorValidationError");
             validationBorder.Child = validationText;
@@ -556,7 +556,7 @@ namespace FCModHub.Views
                 Orientation = Orientation.Horizontal,
                 Spacing = 6
             };
-            var saveIcon = new Path
+            var saveIcon = new Avalonia.Controls.Shapes.Path
             {
                 Width = 16,
                 Height = 16,
@@ -682,7 +682,7 @@ namespace FCModHub.Views
                 Orientation = Orientation.Horizontal,
                 Spacing = 6
             };
-            var icon = new Path
+            var icon = new Avalonia.Controls.Shapes.Path
             {
                 Width = 14,
                 Height = 14,

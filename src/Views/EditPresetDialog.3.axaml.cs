@@ -34,6 +34,12 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>
     Resources["AvailableOptionItemTemplate"] = new FuncDataTemplate<object>((_, _) => BuildAvailableOptionItem());
   }
 
+  private IDataTemplate CreateModSourceItemTemplate() => new FuncDataTemplate<object>((_, _) => BuildLogoItem());
+
+  private IDataTemplate CreateAvailableOptionItemTemplate() => new FuncDataTemplate<object>((_, _) => BuildAvailableOptionItem());
+
+  private IDataTemplate CreateCurrentOptionItemTemplate() => new FuncDataTemplate<object>((_, _) => BuildEntryRow());
+
   private Control BuildLogoItem()
   {
     var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -46,7 +52,7 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>
     panel.Children.Add(logo);
 
     var name = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-    name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+    name.Bind(TextBlock.TextProperty, new Binding("ProfileDisplayName"));
     // A resource observable keeps the foreground in step if the HubTextBrush resource changes
     // after the item is built.
     name.Bind(TextBlock.ForegroundProperty, name.GetResourceObservable("HubTextBrush"));
@@ -67,7 +73,7 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>
     border.PointerPressed += AvailableOptionsItem_PointerPressed;
 
     var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-    text.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+    text.Bind(TextBlock.TextProperty, new Binding("DisplayLabel"));
     text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("HubTextBrush"));
     border.Child = text;
 
@@ -76,9 +82,9 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>
 
   private void OnCardSelected(object? sender, SelectionChangedEventArgs e)
   {
-    if (ViewModel?.SelectedCard != null && sender is ComboBox comboBox)
+    if (ViewModel?.SelectedAvailableOption != null && sender is ComboBox comboBox)
     {
-      ViewModel._isTargetingAvailableCard = false;
+      ViewModel.IsAvailableOptionsDetailsPanelVisible = false;
       comboBox.IsDropDownOpen = false;
       // Clearing the selection lets the same entry be picked again and raise the event next time.
       comboBox.SelectedItem = null;
@@ -87,7 +93,7 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>
 
   private void ModSelect_DropDownClosed(object? sender, EventArgs e)
   {
-    if (ViewModel?.SelectedOption != null && sender is ComboBox comboBox)
+    if (ViewModel?.SelectedNotFoundMod != null && sender is ComboBox comboBox)
     {
       // SelectedItem is null or not a string when the drop-down closes without a pick, so null is
       // passed on.
@@ -98,9 +104,9 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>
 
   private void FetchAppInfo_Click(object? sender, RoutedEventArgs? e)
   {
-    if (ViewModel?.SelectedOption != null)
+    if (ViewModel?.SelectedNotFoundMod != null)
     {
-      ViewModel.FetchDisplayNameAndLogo(ViewModel.SelectedOption);
+      ViewModel.FetchDisplayNameAndLogo(ViewModel.SelectedNotFoundMod);
     }
   }
 }

@@ -114,8 +114,8 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>, IDi
             HorizontalContentAlignment = HorizontalAlignment.Center,
             FontSize = 14
         };
-        // TwoWay writes label edits straight back into the entry's Name.
-        separatorLabel.Bind(TextBox.TextProperty, new Binding("Name") { Mode = BindingMode.TwoWay });
+        // TwoWay writes label edits straight back into the entry's Tag, a separator's label.
+        separatorLabel.Bind(TextBox.TextProperty, new Binding("Tag") { Mode = BindingMode.TwoWay });
         separatorLabel.Bind(TextBox.ForegroundProperty, new DynamicResourceExtension("HubPrimaryBrush"));
         separatorLabel.KeyDown += SeparatorLabelTextBox_KeyDown;
         separatorPanel.Children.Add(separatorLabel);
@@ -139,7 +139,7 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>, IDi
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayLabel"));
         nameText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("HubTextBrush"));
         nameGrid.Children.Add(nameText);
         row.Children.Add(nameGrid);
@@ -199,7 +199,7 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>, IDi
         };
         Grid.SetColumn(indexBorder, 3);
         indexBorder.Bind(Border.BackgroundProperty, new DynamicResourceExtension("HubSelectedBrush"));
-        indexBorder.Bind(Visual.IsVisibleProperty, new Binding("ShowIndex"));
+        indexBorder.Bind(Visual.IsVisibleProperty, new Binding("ShowPriorityNumber"));
 
         var indexText = new TextBlock
         {
@@ -207,7 +207,7 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>, IDi
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        indexText.Bind(TextBlock.TextProperty, new Binding("Index"));
+        indexText.Bind(TextBlock.TextProperty, new Binding("PriorityNumber"));
         indexText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("HubTextBrush"));
         indexBorder.Child = indexText;
         row.Children.Add(indexBorder);

@@ -78,10 +78,12 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>, IDi
 
     private void AvailableOptionsItem_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        // Presses on items whose DataContext is not a HubOption are ignored.
-        if (sender is Control control && control.DataContext is EditPresetViewModel.HubOption hubOption)
+        // Presses on items whose DataContext is not a catalogue ModOption are ignored. A Ctrl or
+        // Shift press is left to the list, since selecting here first would collapse the
+        // selection it extends.
+        if (sender is Control control && control.DataContext is ModOption pressedOption && e.KeyModifiers == KeyModifiers.None)
         {
-            ViewModel!.SelectNewOption(hubOption);
+            ViewModel!.SelectedAvailableOption = pressedOption;
         }
 
         if (e.GetCurrentPoint(sender as Control).Properties.IsRightButtonPressed)

@@ -21,21 +21,6 @@ namespace FCModHub.Views;
 
 public partial class MainWindow : Window
 {
-    /// <summary>
-    /// If no name scope is found, all four controls stay null.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        ThemeSwitch = this.FindNameScope()?.Find<ToggleSwitch>("ThemeSwitch");
-        ImportPresetSplitButton = this.FindNameScope()?.Find<SplitButton>("ImportPresetSplitButton");
-        ExportPresetSplitButton = this.FindNameScope()?.Find<SplitButton>("ExportPresetSplitButton");
-        NewPresetSplitButton = this.FindNameScope()?.Find<SplitButton>("NewPresetSplitButton");
-    }
-
     private async Task<Preset?> ShowPresetEditorAsync(
         MainWindowViewModel vm,
         Preset preset,

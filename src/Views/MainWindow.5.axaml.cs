@@ -19,7 +19,7 @@ namespace FCModHub.Views
 
         /// <summary>
         /// Builds one mod-list row. All bindings resolve against the row's DataContext, which must
-        /// expose Mod.Status, ShowStatus, IsBusy, DisplayText, HasBadge and BadgeText.
+        /// expose Mod.Status, ShowStatusIcon, IsBusy, DisplayLabel, ShowPriorityNumber and PriorityNumber.
         /// </summary>
         private Control BuildModItemView()
         {
@@ -57,7 +57,7 @@ namespace FCModHub.Views
                 Converter = this.FindResource("StatusToIconConverter") as IValueConverter,
                 FallbackValue = "❓"
             });
-            statusIcon.Bind(Visual.IsVisibleProperty, new Binding("ShowStatus"));
+            statusIcon.Bind(Visual.IsVisibleProperty, new Binding("ShowStatusIcon"));
             // The window's theme is a second input so the icon colour is recomputed when the theme
             // variant changes, not just when the status does.
             statusIcon.Bind(TextBlock.ForegroundProperty, new MultiBinding
@@ -98,7 +98,7 @@ namespace FCModHub.Views
             var busyPanel = new Panel();
             busyBar.Child = busyPanel;
 
-            var stripes = new Path
+            var stripes = new Avalonia.Controls.Shapes.Path
             {
                 Data = Geometry.Parse(BusyStripesPathData),
                 StrokeThickness = 10,
@@ -116,7 +116,7 @@ namespace FCModHub.Views
                 FontSize = 14
             };
             busyPanel.Children.Add(busyText);
-            busyText.Bind(TextBlock.TextProperty, new Binding("DisplayText"));
+            busyText.Bind(TextBlock.TextProperty, new Binding("DisplayLabel"));
             busyText.Bind(TextBlock.ForegroundProperty, busyText.GetResourceObservable("HubPrimaryBrush"));
 
             // Name
@@ -127,7 +127,7 @@ namespace FCModHub.Views
             Grid.SetColumn(nameGrid, 1);
             grid.Children.Add(nameGrid);
             // The inverse of the busy bar's binding, so exactly one of the name and the busy bar
-            // shows DisplayText.
+            // shows DisplayLabel.
             nameGrid.Bind(Visual.IsVisibleProperty, new Binding("!IsBusy"));
 
             var nameText = new TextBlock
@@ -136,7 +136,7 @@ namespace FCModHub.Views
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             nameGrid.Children.Add(nameText);
-            nameText.Bind(TextBlock.TextProperty, new Binding("DisplayText"));
+            nameText.Bind(TextBlock.TextProperty, new Binding("DisplayLabel"));
             nameText.Bind(TextBlock.ForegroundProperty, nameText.GetResourceObservable("HubTextBrush"));
 
             // Badge
@@ -154,7 +154,7 @@ namespace FCModHub.Views
             grid.Children.Add(badge);
             badge.Bind(Border.BackgroundProperty, badge.GetResourceObservable("HubSelectedBrush"));
             badge.Bind(Border.BorderBrushProperty, badge.GetResourceObservable("HubBorderBrush"));
-            badge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+            badge.Bind(Visual.IsVisibleProperty, new Binding("ShowPriorityNumber"));
 
             var badgeText = new TextBlock
             {
@@ -163,7 +163,7 @@ namespace FCModHub.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             badge.Child = badgeText;
-            badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+            badgeText.Bind(TextBlock.TextProperty, new Binding("PriorityNumber"));
             badgeText.Bind(TextBlock.ForegroundProperty, badgeText.GetResourceObservable("HubTextBrush"));
 
             return root;

@@ -1,11 +1,13 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using FCModHub.Helpers;
+using FCModHub.Models;
 using FCModHub.Services;
 using FCModHub.Theme;
 using FCModHub.ViewModels;
@@ -41,7 +43,10 @@ public partial class MainWindow : Window
     /// </summary>
     public MainWindow()
     {
+        // The converters go in first: the code-built templates look them up by key.
+        AddConverterResources(Resources);
         InitializeComponent();
+        JoinLayoutBuilders();
         FitToStartupScreen();
 
         DataContextChanged += MainWindow_DataContextChanged;
@@ -137,6 +142,7 @@ public partial class MainWindow : Window
         AttachEditPresetHandler();
         AttachMergePresetsHandler();
         AttachFilePickerHandler();
+        AttachWindowCommandHandlers();
         // Experimental handlers are wired only when the build is allowed to show
         // experimental UI. A normal Release build skips this entirely.
         if (ReleasePolicy.ExperimentalFeaturesAvailable)
@@ -614,9 +620,9 @@ public partial class MainWindow : Window
                     vm,
                     result,
                     result.Name,
-                    [], // Empty filtered options - editor will use AvailableOptions
+                    null, // null = the editor loads the merged preset's own options
                     "Preset merge cancelled.",
-                    originalPresetName: null);
+                    gameplayRecipeContext: null);
             });
         }
         else
@@ -667,5 +673,79 @@ public partial class MainWindow : Window
 
         await ShowPresetEditorAsync(vm, preset, originalPresetName, filteredOptions,
             "Preset edit cancelled.", null);
+    }
+
+    /// <summary>
+    /// Places what the code-built parts return into the named containers of MainWindow.axaml:
+    /// the profile selector bar, the logo strip of the active profiles, the mod rows and the
+    /// details panel's project and file entries.
+    /// </summary>
+    private void JoinLayoutBuilders()
+    {
+        ProfileSelectorBarHost.Child = BuildProfileSelectorBar();
+        ActiveProfileLogos.ItemTemplate = CreateLogoTemplate();
+        ActiveProfileLogos.ItemsPanel = CreateHorizontalItemsPanel();
+        ModListBox.ItemTemplate = new FuncDataTemplate<ModOptionViewModel>((_, _) => BuildModItemView());
+        SelectedModProjectHost.ContentTemplate = new FuncDataTemplate<ModProjectViewModel>((_, _) => BuildProjectItem());
+        SelectedModFileHost.ContentTemplate = new FuncDataTemplate<ModFileViewModel>((_, _) => BuildFileItem());
+    }
+
+    private void AttachWindowCommandHandlers()
+    {
+        if (DataContext is not MainWindowViewModel vm)
+            return;
+
+        // An empty original name tells the editor and ShowPresetEditorAsync that this is a new
+        // preset.
+        vm.NewPresetCommand.Subscribe(async _ =>
+            await ShowPresetEditorAsync(vm, new Preset(), string.Empty, null, "New preset cancelled."));
+        vm.SettingsCommand.Subscribe(async _ => await ShowSettingsDialogAsync(vm));
+        vm.ApplyModsCommand.Subscribe(async _ => await ShowApplyModsDialogAsync(vm));
+    }
+
+    private async Task ShowSettingsDialogAsync(MainWindowViewModel vm)
+    {
+        var services = App.Services;
+        if (services is null) return;
+
+        var dialog = new SettingsDialog
+        {
+            DataContext = services.GetRequiredService<SettingsViewModel>(),
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Icon = Icon,
+            ShowInTaskbar = false
+        };
+
+        // The dialog closes with true only after the settings were saved.
+        if (await dialog.ShowDialog<bool>(this))
+            await vm.ReloadAfterSettingsSavedAsync();
+    }
+
+    /// <summary>
+    /// Apply button: the dialog picks the FMM profile, the squad file and the clean-up options,
+    /// then the view model hands the mod list to FMM. With CloseAppAfterFmmApply set, the app
+    /// closes once FMM took the mods.
+    /// </summary>
+    private async Task ShowApplyModsDialogAsync(MainWindowViewModel vm)
+    {
+        var services = App.Services;
+        if (services is null) return;
+
+        var dialogVm = services.GetRequiredService<ApplyModsDialogViewModel>();
+        if (!await vm.PrepareApplyModsDialogAsync(dialogVm))
+            return;
+
+        var dialog = new ApplyModsDialog
+        {
+            DataContext = dialogVm,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Icon = Icon,
+            ShowInTaskbar = false
+        };
+        var result = await dialog.ShowDialog<ApplyModsDialogResult?>(this);
+
+        if (await vm.ApplyModsToFmmAsync(result) &&
+            services.GetRequiredService<ISettingsService>().Settings.CloseAppAfterFmmApply)
+            Close();
     }
 }

@@ -92,16 +92,32 @@ public partial class SettingsDialog : ReactiveWindow<SettingsViewModel>
                 // does nothing until the next activation.
                 ViewModel.BrowseInstallPathCommand.Subscribe(async _ =>
                 {
-                    // Przekazujemy bieżący ModInstallPath, aby folder startowy w oknie był ustawiony poprawnie
-                    var selectedPath = await BrowseForInstallPathAsync(ViewModel.ModInstallPath);
+                    // Przekazujemy bieżący FcGameFolderPath, aby folder startowy w oknie był ustawiony poprawnie
+                    var selectedPath = await BrowseForInstallPathAsync(ViewModel.FcGameFolderPath);
                     // A null or empty result keeps the current path.
                     if (!string.IsNullOrEmpty(selectedPath))
                     {
-                        ViewModel.ModInstallPath = selectedPath;
+                        ViewModel.FcGameFolderPath = selectedPath;
                     }
                 }).DisposeWith(disposables);
             }
         });
+    }
+
+    /// <summary>
+    /// Opens at the current game folder when that folder can be found. Null when the picker is
+    /// cancelled.
+    /// </summary>
+    private async System.Threading.Tasks.Task<string?> BrowseForInstallPathAsync(string currentPath)
+    {
+        var options = new FolderPickerOpenOptions { Title = "Select Game Folder", AllowMultiple = false };
+        if (!string.IsNullOrEmpty(currentPath))
+        {
+            options.SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(currentPath);
+        }
+
+        var folder = (await StorageProvider.OpenFolderPickerAsync(options)).FirstOrDefault();
+        return folder == null ? null : folder.TryGetLocalPath() ?? folder.Path.ToString();
     }
 
     protected override void OnClosing(WindowClosingEventArgs e)

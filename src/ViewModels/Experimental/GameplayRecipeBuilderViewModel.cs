@@ -142,10 +142,10 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         {
             if (ReferenceEquals(value, _selectedFamily)) return;
             _ = this.RaiseAndSetIfChanged(ref _selectedFamily, value);
-            _ = this.RaisePropertyChanged(nameof(StyleName));
-            _ = this.RaisePropertyChanged(nameof(StyleDescription));
-            _ = this.RaisePropertyChanged(nameof(VariantAxisLabel));
-            _ = this.RaisePropertyChanged(nameof(AxisMeterLabel));
+            this.RaisePropertyChanged(nameof(StyleName));
+            this.RaisePropertyChanged(nameof(StyleDescription));
+            this.RaisePropertyChanged(nameof(VariantAxisLabel));
+            this.RaisePropertyChanged(nameof(AxisMeterLabel));
             if (!_suppressSelectionChanges && _release is not null) PopulateVariants(_release, true);
         }
     }
@@ -156,8 +156,8 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         set
         {
             _ = this.RaiseAndSetIfChanged(ref _selectedTuning, value);
-            _ = this.RaisePropertyChanged(nameof(TuningDescription));
-            _ = this.RaisePropertyChanged(nameof(CanSelectTuning));
+            this.RaisePropertyChanged(nameof(TuningDescription));
+            this.RaisePropertyChanged(nameof(CanSelectTuning));
         }
     }
 
@@ -222,7 +222,7 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         {
             if (ReferenceEquals(_selectedRecipe, value)) return;
             _ = this.RaiseAndSetIfChanged(ref _selectedRecipe, value);
-            _ = this.RaisePropertyChanged(nameof(RecipeSummary));
+            this.RaisePropertyChanged(nameof(RecipeSummary));
             if (!_suppressSelectionChanges) SelectRecipe(value!);
         }
     }
@@ -261,8 +261,8 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         {
             if (ReferenceEquals(_selectedDestination, value)) return;
             _ = this.RaiseAndSetIfChanged(ref _selectedDestination, value);
-            _ = this.RaisePropertyChanged(nameof(FooterSummary));
-            _ = this.RaisePropertyChanged(nameof(CanChooseTarget));
+            this.RaisePropertyChanged(nameof(FooterSummary));
+            this.RaisePropertyChanged(nameof(CanChooseTarget));
             if (_suppressSelectionChanges) return;
             SelectTargetForDestination();
             RebuildInsertionChoices();
@@ -291,9 +291,9 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
             // Reset so the footer shows no count left from the previous insertion mode; the
             // rebuild sets it again.
             _removedRowCount = 0;
-            _ = this.RaisePropertyChanged(nameof(IsSwapping));
-            _ = this.RaisePropertyChanged(nameof(RemovedRowCount));
-            _ = this.RaisePropertyChanged(nameof(FooterSummary));
+            this.RaisePropertyChanged(nameof(IsSwapping));
+            this.RaisePropertyChanged(nameof(RemovedRowCount));
+            this.RaisePropertyChanged(nameof(FooterSummary));
             if (!_suppressSelectionChanges) RefreshDraftOrPreview();
         }
     }
@@ -345,7 +345,7 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         private set
         {
             _ = this.RaiseAndSetIfChanged(ref _errorMessage, value);
-            _ = this.RaisePropertyChanged(nameof(HasError));
+            this.RaisePropertyChanged(nameof(HasError));
         }
     }
     public bool HasError => !string.IsNullOrWhiteSpace(ErrorMessage);
@@ -356,7 +356,7 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         private set
         {
             _ = this.RaiseAndSetIfChanged(ref _statusMessage, value);
-            _ = this.RaisePropertyChanged(nameof(HasStatus));
+            this.RaisePropertyChanged(nameof(HasStatus));
         }
     }
     public bool HasStatus => !string.IsNullOrWhiteSpace(StatusMessage);
@@ -542,8 +542,8 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         _existingRowIdentities = _suppliedExistingRowIdentities?.ToArray()
             ?? BuildExistingBindingIdentities(SelectedDestination?.DestinationPreset, result.Release.Source.ModderName);
         RefreshProvenancePills();
-        _ = this.RaisePropertyChanged(nameof(CollectionTitle));
-        _ = this.RaisePropertyChanged(nameof(CurationNote));
+        this.RaisePropertyChanged(nameof(CollectionTitle));
+        this.RaisePropertyChanged(nameof(CurationNote));
         PopulateRecipes(result.Release);
         RefreshDraftOrPreview();
     }
@@ -560,15 +560,15 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         TuningChoices.Clear();
         SelectedTuning = null;
         _selectedFamily = null;
-        _ = this.RaisePropertyChanged(nameof(SelectedFamily));
-        _ = this.RaisePropertyChanged(nameof(HasFamilies));
+        this.RaisePropertyChanged(nameof(SelectedFamily));
+        this.RaisePropertyChanged(nameof(HasFamilies));
         RecipeEntries.Clear();
         Settings.Clear();
         ValidationIssues.Clear();
         RefreshProvenancePills();
         RefreshVariantDetail(null);
-        _ = this.RaisePropertyChanged(nameof(CollectionTitle));
-        _ = this.RaisePropertyChanged(nameof(CurationNote));
+        this.RaisePropertyChanged(nameof(CollectionTitle));
+        this.RaisePropertyChanged(nameof(CurationNote));
         RefreshPreliminaryPreview();
         RaiseValidationStateChanged();
         RaiseActionStateChanged();
@@ -757,7 +757,7 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
             SelectedFamily = Families.FirstOrDefault();
         }
         finally { _suppressSelectionChanges = false; }
-        _ = this.RaisePropertyChanged(nameof(HasFamilies));
+        this.RaisePropertyChanged(nameof(HasFamilies));
 
         PopulateVariants(release, false);
     }
@@ -833,7 +833,7 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
             }
 
             SelectedCollection = Collections.Count == 1 ? Collections[0] : null;
-            _ = this.RaisePropertyChanged(nameof(HasMultipleCollections));
+            this.RaisePropertyChanged(nameof(HasMultipleCollections));
         }
         finally
         {
@@ -923,12 +923,12 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         }
         SelectedTuning = TuningChoices.FirstOrDefault();
         RefreshVariantDetail(choice);
-        _ = this.RaisePropertyChanged(nameof(HasTuning));
+        this.RaisePropertyChanged(nameof(HasTuning));
         // Every recipe change requires the settings to be acknowledged again.
         SettingsAcknowledged = false;
-        _ = this.RaisePropertyChanged(nameof(RecipeSummary));
-        _ = this.RaisePropertyChanged(nameof(SelectedOptionCountText));
-        _ = this.RaisePropertyChanged(nameof(FooterSummary));
+        this.RaisePropertyChanged(nameof(RecipeSummary));
+        this.RaisePropertyChanged(nameof(SelectedOptionCountText));
+        this.RaisePropertyChanged(nameof(FooterSummary));
         InvalidateVerification(cancelActiveOperation: cancelActiveOperation);
     }
 
@@ -951,13 +951,13 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
             foreach (var point in choice.Recipe.Strengths) Strengths.Add(point);
             foreach (var point in choice.Recipe.Tradeoffs) Tradeoffs.Add(point);
         }
-        _ = this.RaisePropertyChanged(nameof(SelectedVariantTitle));
-        _ = this.RaisePropertyChanged(nameof(VariantDifference));
-        _ = this.RaisePropertyChanged(nameof(VariantSubtitle));
-        _ = this.RaisePropertyChanged(nameof(SettingsCountText));
-        _ = this.RaisePropertyChanged(nameof(SettingsFootnote));
-        _ = this.RaisePropertyChanged(nameof(HasSettingsFootnote));
-        _ = this.RaisePropertyChanged(nameof(SettingsChecklistText));
+        this.RaisePropertyChanged(nameof(SelectedVariantTitle));
+        this.RaisePropertyChanged(nameof(VariantDifference));
+        this.RaisePropertyChanged(nameof(VariantSubtitle));
+        this.RaisePropertyChanged(nameof(SettingsCountText));
+        this.RaisePropertyChanged(nameof(SettingsFootnote));
+        this.RaisePropertyChanged(nameof(HasSettingsFootnote));
+        this.RaisePropertyChanged(nameof(SettingsChecklistText));
         CopyChecklistLabel = CopyChecklistIdleLabel;
     }
 
@@ -1007,8 +1007,8 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
 
     private void OnEntrySelectionChanged(object? sender, EventArgs e)
     {
-        _ = this.RaisePropertyChanged(nameof(SelectedOptionCountText));
-        _ = this.RaisePropertyChanged(nameof(FooterSummary));
+        this.RaisePropertyChanged(nameof(SelectedOptionCountText));
+        this.RaisePropertyChanged(nameof(FooterSummary));
         RefreshDraftOrPreview();
     }
 
@@ -1027,7 +1027,7 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
             TargetProfiles.Add(target);
         }
         SelectedTargetProfile = target ?? TargetProfiles.FirstOrDefault();
-        _ = this.RaisePropertyChanged(nameof(CanChooseTarget));
+        this.RaisePropertyChanged(nameof(CanChooseTarget));
     }
 
     /// <summary>
@@ -1126,8 +1126,8 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
                 // A new preset draft gets the same curator text as the preliminary preview.
                 if (SelectedDestination?.IsNew == true) _draft.Draft.Curator = "Community curated";
                 _removedRowCount = _draft.RemovedCount;
-                _ = this.RaisePropertyChanged(nameof(RemovedRowCount));
-                _ = this.RaisePropertyChanged(nameof(FooterSummary));
+                this.RaisePropertyChanged(nameof(RemovedRowCount));
+                this.RaisePropertyChanged(nameof(FooterSummary));
                 RefreshCombinedRows(_draft.Draft, _draft.InsertedStartIndex, _draft.InsertedCount);
                 foreach (var issue in _draft.Validation.Issues.Where(IsUsefulAdvisory)) ValidationIssues.Add(new GameplayValidationIssueViewModel(issue));
             }
@@ -1160,8 +1160,8 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         if (_release is null || SelectedRecipe is null)
         {
             _removedRowCount = 0;
-            _ = this.RaisePropertyChanged(nameof(RemovedRowCount));
-            _ = this.RaisePropertyChanged(nameof(FooterSummary));
+            this.RaisePropertyChanged(nameof(RemovedRowCount));
+            this.RaisePropertyChanged(nameof(FooterSummary));
             RefreshCombinedRows(preset, -1, 0);
             return;
         }
@@ -1181,8 +1181,8 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         // ascending indices.
         for (var index = removed.Count - 1; index >= 0; index--) preset.Options.RemoveAt(removed[index]);
         _removedRowCount = removed.Count;
-        _ = this.RaisePropertyChanged(nameof(RemovedRowCount));
-        _ = this.RaisePropertyChanged(nameof(FooterSummary));
+        this.RaisePropertyChanged(nameof(RemovedRowCount));
+        this.RaisePropertyChanged(nameof(FooterSummary));
         // New rows take the place of the first swapped-out row. For example, removing rows 2 and 5
         // from 8 leaves 6. Three options are then inserted at index 2, and rows 2 to 4 are
         // highlighted.
@@ -1290,7 +1290,7 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
             var inserted = index >= insertedStartIndex && index < insertedStartIndex + insertedCount;
             CombinedRows.Add(new GameplayCombinedRowViewModel(option, option.Separator ? 0 : editorNumber--, inserted));
         }
-        _ = this.RaisePropertyChanged(nameof(CombinedCountText));
+        this.RaisePropertyChanged(nameof(CombinedCountText));
     }
 
     /// <summary>
@@ -1377,8 +1377,8 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         TuningChoices.Clear();
         SelectedTuning = null;
         _selectedFamily = null;
-        _ = this.RaisePropertyChanged(nameof(SelectedFamily));
-        _ = this.RaisePropertyChanged(nameof(HasFamilies));
+        this.RaisePropertyChanged(nameof(SelectedFamily));
+        this.RaisePropertyChanged(nameof(HasFamilies));
         Profiles.Clear();
         Collections.Clear();
         Destinations.Clear();
@@ -1391,9 +1391,9 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         ValidationIssues.Clear();
         _selectedProfile = null;
         _selectedCollection = null;
-        _ = this.RaisePropertyChanged(nameof(SelectedProfile));
-        _ = this.RaisePropertyChanged(nameof(SelectedCollection));
-        _ = this.RaisePropertyChanged(nameof(HasMultipleCollections));
+        this.RaisePropertyChanged(nameof(SelectedProfile));
+        this.RaisePropertyChanged(nameof(SelectedCollection));
+        this.RaisePropertyChanged(nameof(HasMultipleCollections));
         IsInitialized = false;
         SettingsAcknowledged = false;
         VerificationSummary = "Not checked";
@@ -1404,16 +1404,16 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
 
     private void RaiseActionStateChanged()
     {
-        _ = this.RaisePropertyChanged(nameof(CanSelectTuning));
-        _ = this.RaisePropertyChanged(nameof(CanVerify));
-        _ = this.RaisePropertyChanged(nameof(CanOpenEditor));
-        _ = this.RaisePropertyChanged(nameof(CanChooseTarget));
+        this.RaisePropertyChanged(nameof(CanSelectTuning));
+        this.RaisePropertyChanged(nameof(CanVerify));
+        this.RaisePropertyChanged(nameof(CanOpenEditor));
+        this.RaisePropertyChanged(nameof(CanChooseTarget));
     }
 
     private void RaiseValidationStateChanged()
     {
-        _ = this.RaisePropertyChanged(nameof(HasValidationIssues));
-        _ = this.RaisePropertyChanged(nameof(CanOpenEditor));
+        this.RaisePropertyChanged(nameof(HasValidationIssues));
+        this.RaisePropertyChanged(nameof(CanOpenEditor));
     }
 
     /// <summary>

@@ -92,7 +92,7 @@ public sealed record GameplayCollectionChoice(GameplayCollection Collection)
 public sealed record GameplayDestinationChoice(
     string DisplayName,
     bool IsNew,
-    Preset? DestinationPreset)
+    Preset? DestinationPreset = null)
 {
     public override string ToString() => DisplayName;
 }

@@ -113,10 +113,13 @@ public sealed class ImportPresetByCodeViewModel : ExperimentalDialogViewModel
     public ReactiveCommand<System.Reactive.Unit, Preset?> ConfirmImportCommand { get; }
     public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> CancelCommand { get; }
 
+    /// <summary>
+    /// The preset, when given, preselects its own target FMM profile.
+    /// </summary>
     public void Initialize(
-        IReadOnlyList<string> targetProfiles,
-        string? preferredTargetProfile = null,
-        string? discoveryMessage = null)
+        IReadOnlyList<string> profiles,
+        Preset? preset = null,
+        string? emptyMessage = null)
     {
         // The list is not replaced while a fetch runs or after disposal.
         if (IsDisposed || IsBusy)
@@ -127,7 +130,7 @@ public sealed class ImportPresetByCodeViewModel : ExperimentalDialogViewModel
         // are skipped.
         var unassigned = new TargetFmmProfileChoice("Unassigned", string.Empty);
         TargetProfiles.Add(unassigned);
-        foreach (var profile in targetProfiles
+        foreach (var profile in profiles
             .Where(profile => !string.IsNullOrWhiteSpace(profile))
             .Distinct(StringComparer.Ordinal))
         {
@@ -136,10 +139,10 @@ public sealed class ImportPresetByCodeViewModel : ExperimentalDialogViewModel
 
         // A preferred profile that is missing or null falls back to Unassigned.
         SelectedTargetProfile = TargetProfiles.FirstOrDefault(profile =>
-            string.Equals(profile.Value, preferredTargetProfile, StringComparison.Ordinal))
+            string.Equals(profile.Value, preset?.TargetFmmProfile, StringComparison.Ordinal))
             ?? unassigned;
         // A count of one means only Unassigned is present.
-        DiscoveryMessage = discoveryMessage ?? (TargetProfiles.Count == 1
+        DiscoveryMessage = emptyMessage ?? (TargetProfiles.Count == 1
             ? "No FMM profiles found."
             : string.Empty);
         Result = null;

@@ -138,11 +138,11 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("SelectedFamilyDescription"),
+                                [!TextBlock.TextProperty] = new Binding("StyleDescription"),
                                 TextWrapping = TextWrapping.Wrap,
                                 MaxLines = 3,
                                 TextTrimming = TextTrimming.CharacterEllipsis,
-                                [!ToolTip.TipProperty] = new Binding("SelectedFamilyDescription"),
+                                [!ToolTip.TipProperty] = new Binding("StyleDescription"),
                                 Classes = { "experimental-note" },
                                 [AutomationProperties.AutomationIdProperty] = "GameplayStyleDescription",
                             },
@@ -164,7 +164,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                                     // SelectedProfileName is shown separately above the profile
                                     // combo and is limited to two lines with an ellipsis. The
                                     // recipe collection label and its combo are both bound to
-                                    // HasCollectionChoices, so they appear and disappear together.
+                                    // HasMultipleCollections, so they appear and disappear together.
                                     // The provenance pills always show, whatever their count.
                                     Text = "MOD COLLECTION",
                                     Classes = { "experimental-eyebrow-muted" },
@@ -193,7 +193,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                                 {
                                     Text = "RECIPE COLLECTION",
                                     Classes = { "experimental-eyebrow-muted" },
-                                    [!Visual.IsVisibleProperty] = new Binding("HasCollectionChoices"),
+                                    [!Visual.IsVisibleProperty] = new Binding("HasMultipleCollections"),
                                     Margin = new Thickness(0, 3, 0, 0),
                                 },
                                 new ComboBox
@@ -202,7 +202,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                                     [!ItemsControl.ItemsSourceProperty] = new Binding("Collections"),
                                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedCollection") { Mode = BindingMode.TwoWay },
                                     [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
-                                    [!Visual.IsVisibleProperty] = new Binding("HasCollectionChoices"),
+                                    [!Visual.IsVisibleProperty] = new Binding("HasMultipleCollections"),
                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                     HorizontalContentAlignment = HorizontalAlignment.Stretch,
                                     [AutomationProperties.AutomationIdProperty] = "GameplayCollectionCombo",
@@ -303,7 +303,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                         {
                             // In this block, Destination and "Add options at" are locked by
                             // !IsBusy. "FMM target" takes its enabled state only from
-                            // CanChooseTargetProfile, so busy state affects it only through
+                            // CanChooseTarget, so busy state affects it only through
                             // whatever that property covers.
                             Classes = { "experimental-divider" },
                         },
@@ -331,7 +331,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                             HorizontalContentAlignment = HorizontalAlignment.Stretch,
                             [!ItemsControl.ItemsSourceProperty] = new Binding("TargetProfiles"),
                             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedTargetProfile") { Mode = BindingMode.TwoWay },
-                            [!InputElement.IsEnabledProperty] = new Binding("CanChooseTargetProfile"),
+                            [!InputElement.IsEnabledProperty] = new Binding("CanChooseTarget"),
                             [AutomationProperties.AutomationIdProperty] = "GameplayTargetProfileCombo",
                             ItemTemplate = new FuncDataTemplate<GameplayTargetChoice>((choice, _) => BuildTargetChoiceItem(choice)),
                         }),
@@ -340,8 +340,8 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                             Classes = { "experimental-input" },
                             HorizontalAlignment = HorizontalAlignment.Stretch,
                             HorizontalContentAlignment = HorizontalAlignment.Stretch,
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("InsertionPoints"),
-                            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedInsertionPoint") { Mode = BindingMode.TwoWay },
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("InsertionChoices"),
+                            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedInsertion") { Mode = BindingMode.TwoWay },
                             [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
                             [AutomationProperties.AutomationIdProperty] = "GameplayInsertionCombo",
                             ItemTemplate = new FuncDataTemplate<GameplayInsertionChoice>((choice, _) => BuildInsertionChoiceItem(choice)),
@@ -408,7 +408,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                                 // The local FontSize of 18 overrides any size from the
                                 // section-title class, because a local value outranks a style
                                 // setter.
-                                [!TextBlock.TextProperty] = new Binding("RecipeTitle"),
+                                [!TextBlock.TextProperty] = new Binding("SelectedVariantTitle"),
                                 Classes = { "experimental-section-title" },
                                 FontSize = 18,
                             },
@@ -432,7 +432,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                                 // 118 pixels for all segments, so more segments make each one
                                 // narrower rather than widening the row.
                                 [Grid.ColumnProperty] = 0,
-                                [!TextBlock.TextProperty] = new Binding("AxisLabel"),
+                                [!TextBlock.TextProperty] = new Binding("AxisMeterLabel"),
                                 Classes = { "experimental-chip-text" },
                                 VerticalAlignment = VerticalAlignment.Center,
                                 TextWrapping = TextWrapping.Wrap,
@@ -440,7 +440,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                             new ItemsControl
                             {
                                 [Grid.ColumnProperty] = 1,
-                                [!ItemsControl.ItemsSourceProperty] = new Binding("MeterSegments"),
+                                [!ItemsControl.ItemsSourceProperty] = new Binding("AxisMeter"),
                                 VerticalAlignment = VerticalAlignment.Center,
                                 Margin = new Thickness(0, 0, 12, 0),
                                 [AutomationProperties.NameProperty] = "Position on the style axis",
@@ -489,7 +489,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                             },
                             new ItemsControl
                             {
-                                [!ItemsControl.ItemsSourceProperty] = new Binding("TradeOffs"),
+                                [!ItemsControl.ItemsSourceProperty] = new Binding("Tradeoffs"),
                                 ItemTemplate = new FuncDataTemplate<string>((text, _) => BuildTradeOffItem(text)),
                             },
                         },
@@ -524,7 +524,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                                         new TextBlock
                                         {
                                             [Grid.ColumnProperty] = 1,
-                                            [!TextBlock.TextProperty] = new Binding("SettingsSummary"),
+                                            [!TextBlock.TextProperty] = new Binding("SettingsCountText"),
                                             Classes = { "experimental-note" },
                                             Margin = new Thickness(10, 0, 0, 0),
                                         },
@@ -557,13 +557,13 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                     new StackPanel
                     {
                         Spacing = 8,
-                        [!Visual.IsVisibleProperty] = new Binding("HasTuningAlternatives"),
+                        [!Visual.IsVisibleProperty] = new Binding("HasTuning"),
                         Margin = new Thickness(0, 0, 0, 18),
                         Children =
                         {
                             new TextBlock
                             {
-                                // The whole tuning block is hidden unless HasTuningAlternatives is
+                                // The whole tuning block is hidden unless HasTuning is
                                 // true. Its 18-pixel bottom margin is the last item in the scroll
                                 // area, so it is the space left below the content when scrolled to
                                 // the end. The combo is locked by !IsBusy. The select button's
@@ -573,8 +573,8 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                             },
                             new ComboBox
                             {
-                                [!ItemsControl.ItemsSourceProperty] = new Binding("TuningAlternatives"),
-                                [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedTuningAlternative") { Mode = BindingMode.TwoWay },
+                                [!ItemsControl.ItemsSourceProperty] = new Binding("TuningChoices"),
+                                [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedTuning") { Mode = BindingMode.TwoWay },
                                 Classes = { "experimental-input" },
                                 [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
                                 HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -590,7 +590,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                             new Button
                             {
                                 Content = "Select complete tuning alternative",
-                                [!Button.CommandProperty] = new Binding("SelectTuningAlternativeCommand"),
+                                [!Button.CommandProperty] = new Binding("SelectTuningCommand"),
                                 Classes = { "experimental-secondary" },
                                 HorizontalAlignment = HorizontalAlignment.Left,
                             },
@@ -642,7 +642,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                             new TextBlock
                             {
                                 [Grid.ColumnProperty] = 1,
-                                [!TextBlock.TextProperty] = new Binding("EntryCountText"),
+                                [!TextBlock.TextProperty] = new Binding("SelectedOptionCountText"),
                                 Classes = { "experimental-chip-text" },
                                 [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("HubPrimaryBrush"),
                             },
@@ -652,7 +652,7 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                     {
                         [Grid.RowProperty] = 1,
                         Classes = { "experimental-plain-list" },
-                        [!ItemsControl.ItemsSourceProperty] = new Binding("Entries"),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding("RecipeEntries"),
                         SelectionMode = SelectionMode.Single,
                         [AutomationProperties.AutomationIdProperty] = "GameplayRecipeEntries",
                         [AutomationProperties.NameProperty] = "Mod options in selected recipe",
@@ -764,10 +764,248 @@ public partial class GameplayRecipeBuilderDialog : ReactiveWindow<GameplayRecipe
                             {
                                 Content = "Open in editor",
                                 Classes = { "experimental-primary" },
-                                [!Button.CommandProperty] = new Binding("OpenInEditorCommand"),
+                                [!Button.CommandProperty] = new Binding("OpenEditorCommand"),
                                 [AutomationProperties.AutomationIdProperty] = "OpenGameplayDraftEditorButton",
                             },
                         },
+                    },
+                },
+            },
+        };
+    }
+
+    // The item builders below bind to the item's properties instead of reading the item passed
+    // in, because a container can be reused for another item and then gets a new DataContext.
+    // Combo items show their DisplayName, trimmed to the combo's width with the full text in the
+    // tooltip.
+    private static Control BuildFamilyChoiceItem(GameplayFamilyChoice choice) => BuildTrimmedTextWithTip("DisplayName");
+
+    private static Control BuildProfileChoiceItem(GameplayBuilderProfileChoice choice) => BuildTrimmedTextWithTip("DisplayName");
+
+    private static Control BuildCollectionChoiceItem(GameplayCollectionChoice choice) => BuildTrimmedTextWithTip("DisplayName");
+
+    private static Control BuildDestinationChoiceItem(GameplayDestinationChoice choice) => BuildTrimmedTextWithTip("DisplayName");
+
+    private static Control BuildTargetChoiceItem(GameplayTargetChoice choice) => BuildTrimmedTextWithTip("DisplayName");
+
+    private static Control BuildInsertionChoiceItem(GameplayInsertionChoice choice) => BuildTrimmedTextWithTip("DisplayName");
+
+    private static Control BuildTuningChoiceItem(GameplayTuningChoice choice) => BuildTrimmedTextWithTip("DisplayName");
+
+    /// <summary>
+    /// Pills flow left to right and wrap onto a new row once the 290-pixel panel is full.
+    /// </summary>
+    private static Panel BuildProvenancePanel() => new WrapPanel
+    {
+        Orientation = Orientation.Horizontal,
+    };
+
+    /// <summary>
+    /// The accent class sits on top of the always-present pill class and follows IsAccent.
+    /// </summary>
+    private static Control BuildPillItem(GameplayPillViewModel pill)
+    {
+        var border = new Border
+        {
+            Classes = { "experimental-pill" },
+            Child = new TextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("Text"),
+                Classes = { "experimental-pill-text" },
+            },
+        };
+        border.BindClass("experimental-pill-accent", new Binding("IsAccent"), null!);
+        return border;
+    }
+
+    /// <summary>
+    /// Only the variants in view get containers, so a long recipe list stays cheap.
+    /// </summary>
+    private static Panel BuildRecipeListPanel() => new VirtualizingStackPanel();
+
+    private static Panel BuildEntriesPanel() => new VirtualizingStackPanel();
+
+    /// <summary>
+    /// One variant card: the number, the title and a two-line summary, then the axis chip with its
+    /// meter and position (shown only when the recipe has an axis) and the mod count.
+    /// </summary>
+    private static Control BuildRecipeChoiceItem(GameplayRecipeChoiceViewModel recipe)
+    {
+        return new Border
+        {
+            Classes = { "experimental-variant-card" },
+            ClipToBounds = true,
+            Child = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("3,Auto,*"),
+                Children =
+                {
+                    new Border
+                    {
+                        [Grid.ColumnProperty] = 0,
+                        Classes = { "experimental-variant-strip" },
+                        Margin = new Thickness(-11, -9, 0, -9),
+                    },
+                    new TextBlock
+                    {
+                        [Grid.ColumnProperty] = 1,
+                        [!TextBlock.TextProperty] = new Binding("NumberText"),
+                        Classes = { "experimental-mono-value" },
+                        VerticalAlignment = VerticalAlignment.Top,
+                        Margin = new Thickness(9, 1, 10, 0),
+                    },
+                    new StackPanel
+                    {
+                        [Grid.ColumnProperty] = 2,
+                        Spacing = 4,
+                        Children =
+                        {
+                            new TextBlock
+                            {
+                                [!TextBlock.TextProperty] = new Binding("DisplayTitle"),
+                                [!ToolTip.TipProperty] = new Binding("DisplayTitle"),
+                                Classes = { "experimental-section-title" },
+                                TextTrimming = TextTrimming.CharacterEllipsis,
+                            },
+                            new TextBlock
+                            {
+                                [!TextBlock.TextProperty] = new Binding("Description"),
+                                [!ToolTip.TipProperty] = new Binding("Summary"),
+                                Classes = { "experimental-note" },
+                                TextWrapping = TextWrapping.Wrap,
+                                MaxLines = 2,
+                                TextTrimming = TextTrimming.CharacterEllipsis,
+                            },
+                            new StackPanel
+                            {
+                                Orientation = Orientation.Horizontal,
+                                Spacing = 8,
+                                Children =
+                                {
+                                    new TextBlock
+                                    {
+                                        [!TextBlock.TextProperty] = new Binding("AxisChipText"),
+                                        [!Visual.IsVisibleProperty] = new Binding("HasAxis"),
+                                        Classes = { "experimental-chip-text" },
+                                        VerticalAlignment = VerticalAlignment.Center,
+                                    },
+                                    new ItemsControl
+                                    {
+                                        [!ItemsControl.ItemsSourceProperty] = new Binding("MeterSegments"),
+                                        [!Visual.IsVisibleProperty] = new Binding("HasAxis"),
+                                        Width = 60,
+                                        VerticalAlignment = VerticalAlignment.Center,
+                                        ItemsPanel = new FuncTemplate<Panel?>(() => BuildMeterPanel()),
+                                        ItemTemplate = new FuncDataTemplate<GameplayMeterSegmentViewModel>((segment, _) => BuildMeterSegmentItem(segment)),
+                                    },
+                                    new TextBlock
+                                    {
+                                        [!TextBlock.TextProperty] = new Binding("PositionText"),
+                                        [!Visual.IsVisibleProperty] = new Binding("HasAxis"),
+                                        Classes = { "experimental-chip-text" },
+                                        VerticalAlignment = VerticalAlignment.Center,
+                                    },
+                                    new TextBlock
+                                    {
+                                        [!TextBlock.TextProperty] = new Binding("ModCountText"),
+                                        Classes = { "experimental-chip-text" },
+                                        VerticalAlignment = VerticalAlignment.Center,
+                                    },
+                                },
+                            },
+                        },
+                    },
+                },
+            },
+        };
+    }
+
+    /// <summary>
+    /// Segments share one row in equal widths, so more segments make each one narrower.
+    /// </summary>
+    private static Panel BuildMeterPanel() => BuildSingleRowPanel();
+
+    private static Control BuildMeterSegmentItem(GameplayMeterSegmentViewModel segment) => BuildMeterSegment("Filled");
+
+    private static Control BuildStrengthItem(string text) => BuildBulletLine();
+
+    private static Control BuildTradeOffItem(string text) => BuildBulletLine();
+
+    /// <summary>
+    /// Settings fill two columns, label on the left of each cell and the value on its right.
+    /// </summary>
+    private static Panel BuildSettingsPanel() => BuildTwoColumnPanel();
+
+    private static Control BuildSettingItem(GameplaySettingViewModel setting) => BuildLabelValueRow("Label", "Value");
+
+    /// <summary>
+    /// One entry card. Required entries show no check box, since they cannot be deselected. The
+    /// badge is accented for required entries, and the last line shows the file check result.
+    /// </summary>
+    private static Control BuildRecipeEntryItem(GameplayRecipeEntryViewModel entry)
+    {
+        var badge = new Border
+        {
+            [Grid.ColumnProperty] = 1,
+            Classes = { "experimental-badge" },
+            VerticalAlignment = VerticalAlignment.Center,
+            Child = new TextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("RoleBadgeText"),
+                Classes = { "experimental-badge-text" },
+            },
+        };
+        badge.BindClass("experimental-badge-accent", new Binding("IsRequired"), null!);
+        return new Border
+        {
+            Classes = { "experimental-card" },
+            Child = new StackPanel
+            {
+                Spacing = 7,
+                Children =
+                {
+                    new Grid
+                    {
+                        ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*"),
+                        Children =
+                        {
+                            new CheckBox
+                            {
+                                [Grid.ColumnProperty] = 0,
+                                [!ToggleButton.IsCheckedProperty] = new Binding("IsSelected") { Mode = BindingMode.TwoWay },
+                                [!InputElement.IsEnabledProperty] = new Binding("CanToggle"),
+                                [!Visual.IsVisibleProperty] = new Binding("CanToggle"),
+                                [!AutomationProperties.NameProperty] = new Binding("SelectionAccessibilityName"),
+                                VerticalAlignment = VerticalAlignment.Center,
+                                Margin = new Thickness(0, 0, 6, 0),
+                            },
+                            badge,
+                            new TextBlock
+                            {
+                                [Grid.ColumnProperty] = 2,
+                                [!TextBlock.TextProperty] = new Binding("DisplayName"),
+                                Classes = { "experimental-section-title" },
+                                FontSize = 13.5,
+                                Margin = new Thickness(8, 0, 0, 0),
+                            },
+                        },
+                    },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("DetailLine"),
+                        Classes = { "experimental-note" },
+                        TextWrapping = TextWrapping.Wrap,
+                    },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("Reason"),
+                        Classes = { "experimental-body" },
+                        TextWrapping = TextWrapping.Wrap,
+                    },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("VerificationText"),
+                        Classes = { "experimental-chip-text" },
                     },
                 },
             },
