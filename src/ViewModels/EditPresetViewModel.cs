@@ -39,6 +39,9 @@ namespace FCModHub.ViewModels
         private readonly CompositeDisposable _disposables = new();
         private bool _disposed;
         private bool _suppressReactiveUpdates;
+        // Counts catalogue loads. LoadPreset's own load and the SelectedProfile subscription's can
+        // overlap, and a load that a newer one overtook drops its result, so entries are listed once.
+        private int _catalogueLoadVersion;
         private GameplayRecipeEditorContext? _gameplayRecipeContext;
 
         // Properties
@@ -1499,8 +1502,11 @@ namespace FCModHub.ViewModels
             _suppressReactiveUpdates = true;
             try
             {
+                var loadVersion = ++_catalogueLoadVersion;
                 AvailableModOptions.Clear();
                 var options = await _profileService.GetModOptionsAsync(SelectedProfile.Id);
+                if (loadVersion != _catalogueLoadVersion)
+                    return;
                 foreach (var opt in options.ToList())
                 {
                     AvailableModOptions.Add(opt);

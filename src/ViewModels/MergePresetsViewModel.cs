@@ -561,8 +561,9 @@ namespace FCModHub.ViewModels
                     
                     foreach (var modOption in preset.Options)
                     {
-                        // Skip if we've already added this mod
-                        if (processedModNames.Contains(modOption.Name))
+                        // Skip if we've already added this mod. Separators are always kept: every
+                        // native separator shares the name "Separator".
+                        if (!modOption.Separator && processedModNames.Contains(modOption.Name))
                             continue;
                             
                         // Add the mod option from this preset

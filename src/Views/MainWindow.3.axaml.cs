@@ -6,6 +6,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
 using FCModHub.Converters;
+using FCModHub.Helpers;
 using FCModHub.Models;
 using FCModHub.ViewModels;
 using Microsoft.Extensions.Logging;
@@ -84,13 +85,13 @@ public partial class MainWindow : Window
         // finishes would reload a list without the new preset.
         await vm.PreparePresetTargetFmmProfileForSaveAsync(result);
         await App.Services!.GetRequiredService<IPresetLibraryService>()
-            .SavePresetAsync(result, newPresetName);
+            .SavePresetAsync(result, newPresetName.ToSafeFileName());
         
-        // Use the refresh and select helper method
-        await vm.RefreshPresetListAndSelectAsync(newPresetName);
+        // The list holds safe file names, the form the preset was just saved under.
+        await vm.RefreshPresetListAndSelectAsync(newPresetName.ToSafeFileName());
         
         // Check if selection worked
-        if (string.Equals(vm.SelectedPreset, newPresetName, StringComparison.Ordinal))
+        if (string.Equals(vm.SelectedPreset, newPresetName.ToSafeFileName(), StringComparison.Ordinal))
         {
             vm.StatusText = $"Preset '{result.Name}' merged successfully and selected.";
         }
