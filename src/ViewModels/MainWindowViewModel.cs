@@ -38,6 +38,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
     private readonly IPresetImportExportService _presetImportExportService;
     private readonly IModStorageService _modStorageService;
     private readonly IFileSystemService _fileSystemService;
+    private readonly IDialogService _dialogService;
     private readonly IExperimentalFeatureGate _experimentalFeatureGate;
     private readonly GameDefinition _game;
     private readonly CompositeDisposable _disposables = new();
@@ -71,6 +72,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         IPresetImportExportService presetImportExportService,
         IModStorageService modStorageService,
         IFileSystemService fileSystemService,
+        IDialogService dialogService,
         IExperimentalFeatureGate experimentalFeatureGate,
         IGameplayBuilderFeatureGate gameplayBuilderFeatureGate,
         GameRegistry gameRegistry,
@@ -86,6 +88,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         _presetImportExportService = presetImportExportService;
         _modStorageService = modStorageService;
         _fileSystemService = fileSystemService;
+        _dialogService = dialogService;
         _experimentalFeatureGate = experimentalFeatureGate;
         _game = game;
         _selectedGame = game;
@@ -105,6 +108,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         // dialogs, then hands the results back through the methods below.
         NewPresetCommand = ReactiveCommand.Create(() => { }).DisposeWith(_disposables);
         EditPresetCommand = ReactiveCommand.Create(() => { }, hasSelectedPreset).DisposeWith(_disposables);
+        DeletePresetCommand = ReactiveCommand.CreateFromTask(DeletePresetAsync, hasSelectedPreset).DisposeWith(_disposables);
         MergePresetsCommand = ReactiveCommand.Create(() => { }, hasPresets).DisposeWith(_disposables);
         ChangeProfileCommand = ReactiveCommand.Create(() => { }).DisposeWith(_disposables);
         SettingsCommand = ReactiveCommand.Create(() => { }).DisposeWith(_disposables);
@@ -178,6 +182,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
 
     public ReactiveCommand<Unit, Unit> NewPresetCommand { get; }
     public ReactiveCommand<Unit, Unit> EditPresetCommand { get; }
+    public ReactiveCommand<Unit, Unit> DeletePresetCommand { get; }
     public ReactiveCommand<Unit, Unit> MergePresetsCommand { get; }
     public ReactiveCommand<Unit, Unit> ChangeProfileCommand { get; }
     public ReactiveCommand<Unit, Unit> SettingsCommand { get; }
@@ -789,6 +794,36 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         {
             _logger.LogWarning(ex, "Opening the folder of {ModName} failed", mod.Name);
             StatusText = $"Cannot open '{mod.Name}': {ex.Message}";
+        }
+    }
+
+    /// <summary>
+    /// After a confirmation, deletes the selected preset's file and its recipe bindings, then
+    /// reloads the list, which clears the selection.
+    /// </summary>
+    private async Task DeletePresetAsync()
+    {
+        var presetName = SelectedPreset;
+        if (string.IsNullOrEmpty(presetName))
+            return;
+        if (!await _dialogService.ShowConfirmationDialogAsync("Delete preset",
+                $"Delete the preset '{presetName}'? This cannot be undone.", "Delete", "Cancel"))
+        {
+            StatusText = "Delete cancelled.";
+            return;
+        }
+
+        try
+        {
+            await _fileSystemService.DeleteFileAsync(Path.Combine(_pathService.PresetsDir, presetName + ".json"));
+            await _presetLibraryService.DeleteRecipeBindingsAsync(presetName);
+            await RefreshPresetListAndSelectAsync(presetName);
+            StatusText = $"Preset '{presetName}' deleted.";
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Deleting preset {PresetName} failed", presetName);
+            StatusText = $"Delete failed: {ex.Message}";
         }
     }
 

@@ -616,6 +616,7 @@ public partial class MainWindow : Window
             // Set up the preset for editing and open the PresetEditorDialog
             await Dispatcher.UIThread.InvokeAsync(async () =>
             {
+                await RefreshAndSelectAfterMergeAsync(vm, result);
                 await ShowPresetEditorAsync(
                     vm,
                     result,

@@ -13,11 +13,14 @@ public sealed class MainWindowViewModelTests : IDisposable
 
     public void Dispose() => _tmp.Dispose();
 
-    /// <summary>The registrations of App.BuildWorkspace, with the paths rooted in the temp folder.</summary>
-    private ServiceProvider Workspace(PathService paths)
+    /// <summary>
+    /// The registrations of App.BuildWorkspace, with the paths rooted in the temp folder and the
+    /// confirmation dialogs answered by <paramref name="dialogs"/>.
+    /// </summary>
+    internal static ServiceProvider Workspace(TempFolder tmp, PathService paths, IDialogService? dialogs = null)
     {
         var services = new ServiceCollection();
-        services.AddSingleton(new GameRegistry(_tmp.Combine("user"), GameRegistry.Supported));
+        services.AddSingleton(new GameRegistry(tmp.Combine("user"), GameRegistry.Supported));
         services.AddSingleton(paths.Game);
         services.AddLogging();
         services.AddSingleton<IPathService>(paths);
@@ -27,6 +30,7 @@ public sealed class MainWindowViewModelTests : IDisposable
         services.AddSingleton<IFileSystemService, FileSystemService>();
         services.AddSingleton<IGamePathDiscoveryService, GamePathDiscoveryService>();
         services.AddSingleton<ILoggingService, LoggingService>();
+        services.AddSingleton(dialogs ?? new AnsweringDialogs(false));
         services.AddSingleton<IFmmService, FmmService>();
         services.AddSingleton<IFmmModLibraryService, FmmModLibraryService>();
         services.AddSingleton<IFmmProfileDiscoveryService, FmmProfileDiscoveryService>();
@@ -42,10 +46,12 @@ public sealed class MainWindowViewModelTests : IDisposable
         services.AddSingleton<IExperimentalFeatureGate, ExperimentalFeatureGate>();
         services.AddSingleton<IGameplayBuilderFeatureGate, GameplayBuilderFeatureGate>();
         services.AddTransient<MainWindowViewModel>();
+        services.AddTransient<SettingsViewModel>();
+        services.AddTransient<ApplyModsDialogViewModel>();
         return services.BuildServiceProvider();
     }
 
-    private static void WriteJson(string path, object value)
+    internal static void WriteJson(string path, object value)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, JsonSerializer.Serialize(value));
@@ -62,7 +68,7 @@ public sealed class MainWindowViewModelTests : IDisposable
         WriteJson(Path.Combine(paths.PresetsDir, "Career.json"), new Preset { Name = "Career", Options = [new() { Name = "Kits" }, new() { Name = "Faces" }] });
         WriteJson(Path.Combine(paths.PresetsDir, "Arcade.json"), new Preset { Name = "Arcade", Options = [new() { Name = "Faces" }] });
 
-        using var provider = Workspace(paths);
+        using var provider = Workspace(_tmp, paths);
         using var vm = provider.GetRequiredService<MainWindowViewModel>();
         await vm.Initialization;
         Assert.Equal(["Arcade", "Career"], vm.PresetList);
