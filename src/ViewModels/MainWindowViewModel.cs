@@ -113,6 +113,8 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         ChangeProfileCommand = ReactiveCommand.Create(() => { }).DisposeWith(_disposables);
         SettingsCommand = ReactiveCommand.Create(() => { }).DisposeWith(_disposables);
         ApplyModsCommand = ReactiveCommand.Create(() => { }, canApply).DisposeWith(_disposables);
+        ClearFmmModsCommand = ReactiveCommand.CreateFromTask(ClearFmmModsAsync,
+            this.WhenAnyValue(x => x.IsBusy, busy => !busy)).DisposeWith(_disposables);
         OpenSelectedModCommand = ReactiveCommand.Create(OpenSelectedMod, canOpenMod).DisposeWith(_disposables);
         ImportPresetFromFileCommand = ReactiveCommand.CreateFromTask(ImportPresetFromFileAsync).DisposeWith(_disposables);
         ImportPresetFromClipboardCommand = ReactiveCommand.CreateFromTask(ImportPresetFromClipboardAsync).DisposeWith(_disposables);
@@ -187,6 +189,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
     public ReactiveCommand<Unit, Unit> ChangeProfileCommand { get; }
     public ReactiveCommand<Unit, Unit> SettingsCommand { get; }
     public ReactiveCommand<Unit, Unit> ApplyModsCommand { get; }
+    public ReactiveCommand<Unit, Unit> ClearFmmModsCommand { get; }
     public ReactiveCommand<Unit, Unit> OpenSelectedModCommand { get; }
     public ReactiveCommand<Unit, Unit> ImportPresetFromFileCommand { get; }
     public ReactiveCommand<Unit, Unit> ImportPresetFromClipboardCommand { get; }
@@ -794,6 +797,35 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         {
             _logger.LogWarning(ex, "Opening the folder of {ModName} failed", mod.Name);
             StatusText = $"Cannot open '{mod.Name}': {ex.Message}";
+        }
+    }
+
+    /// <summary>
+    /// After a confirmation, empties the applied mods of FMM's last used profile of this game and,
+    /// when DeleteModsOnFmmClear is set, deletes the .fifamod files from FMM's mod library.
+    /// </summary>
+    private async Task ClearFmmModsAsync()
+    {
+        var settings = _settingsService.Settings;
+        if (!await _dialogService.ShowConfirmationDialogAsync("Clear FMM mods",
+                settings.DeleteModsOnFmmClear
+                    ? "Remove the applied mods from FMM's last used profile and delete the mod files from FMM's library?"
+                    : "Remove the applied mods from FMM's last used profile?",
+                "Clear", "Cancel"))
+        {
+            StatusText = "Clear cancelled.";
+            return;
+        }
+
+        IsBusy = true;
+        try
+        {
+            await _fmmService.ClearModsAsync(settings.FifaModManagerExecutablePath, settings.DeleteModsOnFmmClear,
+                new StatusProgress(this), CancellationToken.None);
+        }
+        finally
+        {
+            IsBusy = false;
         }
     }
 

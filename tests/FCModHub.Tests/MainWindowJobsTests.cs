@@ -115,6 +115,25 @@ public sealed class MainWindowJobsTests : IDisposable
         Assert.Equal("FIFA Mod Manager executable not found.", vm.StatusText);
     }
 
+    [Fact]
+    public async Task ClearFmmMods_EmptiesTheLastUsedProfileAndDeletesTheLibraryFilesWhenSettingsSaySo()
+    {
+        var library = Path.Combine(Path.GetDirectoryName(_exe)!, "Mods", "FC27");
+        File.WriteAllText(Path.Combine(library, "Old.fifamod"), "old");
+        var json = JsonNode.Parse(File.ReadAllText(_fmmJson))!;
+        json["Profiles"]!["FC27"]![0]!["AppliedMods"] = JsonNode.Parse("""[{"ModFilePath":"Old.fifamod","IsEnabled":true}]""");
+        File.WriteAllText(_fmmJson, json.ToJsonString());
+        var (provider, vm) = await StartAsync(new AnsweringDialogs(true));
+        using var _ = provider;
+        provider.GetRequiredService<ISettingsService>().Settings.DeleteModsOnFmmClear = true;
+
+        await vm.ClearFmmModsCommand.Execute();
+
+        Assert.Equal("Process complete. Mods cleared from FMM.", vm.StatusText);
+        Assert.Empty(AppliedMods(0));
+        Assert.False(File.Exists(Path.Combine(library, "Old.fifamod")));
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
