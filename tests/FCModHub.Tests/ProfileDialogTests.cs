@@ -150,10 +150,10 @@ public sealed class ProfileDialogTests : IDisposable
             ctx.SetOutput(Unit.Default);
         });
 
-        // First refresh: progress, success, the dialog closes.
+        // First refresh: success, the dialog closes. (Progress<T> may deliver its reports after the
+        // refresh returned, when the view model drops them, so they are checked in ProfileRefreshTests.)
         drive = async refresh => await refresh.RefreshSelectedCommand.Execute();
         await vm.RefreshActiveProfilesCommand.Execute();
-        Assert.Contains(statuses, s => s.StartsWith("Refreshing Alpha... "));
         Assert.Equal("✓ All 1 profiles refreshed successfully", statuses.Last());
         Assert.True(closed);
 

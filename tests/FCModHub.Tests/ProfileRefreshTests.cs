@@ -87,6 +87,28 @@ public sealed class ProfileRefreshTests : IDisposable
     }
 
     [Fact]
+    public async Task RefreshingSeveralProfilesReportsEachStepOfTheProfileInProgress()
+    {
+        Profile profile = await RefreshNewProfileAsync(MakeSource("Pack v1", PackFiles));
+        var reports = new Reports();
+
+        RefreshResult result = Assert.Single(await _profiles.RefreshMultipleProfilesAsync([profile], reports));
+
+        Assert.True(result.Success);
+        // The service relays through Progress<T>, which posts each report to the thread pool.
+        for (int wait = 0; wait < 100 && !reports.Items.Any(r => r.StatusMessage.StartsWith("✓")); wait++)
+            await Task.Delay(20);
+        Assert.All(reports.Items, report => Assert.Equal(("Alpha", 1), (report.CurrentProfile!.Name, report.TotalCount)));
+        Assert.Contains(reports.Items, report => report.StatusMessage == "Generating catalogue for Alpha...");
+    }
+
+    private sealed class Reports : IProgress<RefreshProgress>
+    {
+        public System.Collections.Concurrent.ConcurrentQueue<RefreshProgress> Items { get; } = new();
+        public void Report(RefreshProgress value) => Items.Enqueue(value);
+    }
+
+    [Fact]
     public async Task MissingSourceFailsAndARenamedSiblingIsOfferedOrAutoResolved()
     {
         string source = MakeSource("Pack v1", PackFiles);
