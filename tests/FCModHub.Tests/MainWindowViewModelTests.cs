@@ -48,6 +48,7 @@ public sealed class MainWindowViewModelTests : IDisposable
         services.AddTransient<MainWindowViewModel>();
         services.AddTransient<SettingsViewModel>();
         services.AddTransient<ApplyModsDialogViewModel>();
+        services.AddTransient<ChangeProfileViewModel>();
         return services.BuildServiceProvider();
     }
 

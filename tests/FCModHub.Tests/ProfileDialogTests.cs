@@ -8,6 +8,8 @@ using FCModHub.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
+using static FCModHub.Tests.MainWindowViewModelTests;
+
 namespace FCModHub.Tests;
 
 /// <summary>
@@ -24,40 +26,6 @@ public sealed class ProfileDialogTests : IDisposable
 
     public void Dispose() => _tmp.Dispose();
 
-    /// <summary>The registrations of App.BuildWorkspace that these dialogs and the main window use.</summary>
-    private ServiceProvider Workspace()
-    {
-        var services = new ServiceCollection();
-        services.AddSingleton(new GameRegistry(_tmp.Combine("user"), GameRegistry.Supported));
-        services.AddSingleton(_paths.Game);
-        services.AddLogging();
-        services.AddSingleton<IPathService>(_paths);
-        services.AddSingleton<ISettingsService, SettingsService>();
-        services.AddSingleton<IProfileService, ProfileService>();
-        services.AddSingleton<IPresetLibraryService, PresetLibraryService>();
-        services.AddSingleton<IFileSystemService, FileSystemService>();
-        services.AddSingleton<IGamePathDiscoveryService, GamePathDiscoveryService>();
-        services.AddSingleton<ILoggingService, LoggingService>();
-        services.AddSingleton<IDialogService, DialogService>();
-        services.AddSingleton<IFmmService, FmmService>();
-        services.AddSingleton<IFmmModLibraryService, FmmModLibraryService>();
-        services.AddSingleton<IFmmProfileDiscoveryService, FmmProfileDiscoveryService>();
-        services.AddSingleton<IClipboardService, ClipboardService>();
-        services.AddSingleton<IPresetImportExportService, PresetImportExportService>();
-        services.AddSingleton<ICatalogueService, CatalogueService>();
-        services.AddSingleton<ISquadFileService, SquadFileService>();
-        services.AddSingleton<ISmartSearchService, SmartSearchService>();
-        services.AddSingleton<ISourcePathResolutionService, SourcePathResolutionService>();
-        services.AddSingleton<IModStorageService, ModStorageService>();
-        services.AddSingleton<IModMaterializer, ModMaterializer>();
-        services.AddSingleton<ISourceSignatureService, SourceSignatureService>();
-        services.AddSingleton<IExperimentalFeatureGate, ExperimentalFeatureGate>();
-        services.AddSingleton<IGameplayBuilderFeatureGate, GameplayBuilderFeatureGate>();
-        services.AddTransient<MainWindowViewModel>();
-        services.AddTransient<ChangeProfileViewModel>();
-        return services.BuildServiceProvider();
-    }
-
     private string MakeSource(string name, params string[] files)
     {
         string dir = Directory.CreateDirectory(_tmp.Combine("mods", name)).FullName;
@@ -69,12 +37,6 @@ public sealed class ProfileDialogTests : IDisposable
         return dir;
     }
 
-    private void WriteJson(string path, object value)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, JsonSerializer.Serialize(value));
-    }
-
     private Profile SavedProfile(string name) => JsonSerializer.Deserialize<Profile>(
         File.ReadAllText(Path.Combine(_paths.ProfilesDir, name, "profile.json")))!;
 
@@ -84,7 +46,7 @@ public sealed class ProfileDialogTests : IDisposable
         WriteJson(Path.Combine(_paths.ProfilesDir, "Alpha", "profile.json"), new { Name = "Alpha", DisplayName = "Alpha", Creator = "Ana", SourcePath = sourceOfAlpha });
         WriteJson(Path.Combine(_paths.ProfilesDir, "Beta", "profile.json"), new { Name = "Beta", DisplayName = "Beta", Creator = "Bo" });
         WriteJson(_paths.SettingsFile, new AppSettings { SelectedProfileNames = ["Alpha"] });
-        var provider = Workspace();
+        var provider = Workspace(_tmp, _paths);
         var main = provider.GetRequiredService<MainWindowViewModel>();
         await main.Initialization;
         return (provider, main);
