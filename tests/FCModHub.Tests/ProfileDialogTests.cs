@@ -53,6 +53,21 @@ public sealed class ProfileDialogTests : IDisposable
     }
 
     [Fact]
+    public async Task ANewWorkspace_IsSeededFromTheBuildsTemplates_WithAProfileThatNeedsAFolder()
+    {
+        var paths = new PathService(NullLogger<PathService>.Instance, GameRegistry.Default, _tmp.Combine("fresh"),
+            Path.Combine(AppContext.BaseDirectory, "app_data"));
+        using var provider = Workspace(_tmp, paths);
+        var profiles = provider.GetRequiredService<IProfileService>();
+
+        await profiles.LoadAvailableProfilesAsync();
+
+        Profile seeded = Assert.Single(profiles.Profiles.Values);
+        Assert.Equal(Path.Combine(paths.ProfilesDir, "MyMods", "profile.json"), seeded.JsonPath);
+        Assert.True(await profiles.IsProfileConfigurationRequiredAsync(seeded));
+    }
+
+    [Fact]
     public async Task ChoosingAProfileThatNeedsAFolder_ConfiguresItAndSavesTheActiveProfiles()
     {
         var (provider, main) = await StartAsync(MakeSource("A", "Kits/Home.fifamod"));
