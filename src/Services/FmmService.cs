@@ -458,11 +458,14 @@ public class FmmService : IFmmService
                     process.Kill();
                     // Waiting for exit lets FMM release the settings file before it is rewritten.
                     await process.WaitForExitAsync(); 
-                    process.Dispose(); 
                 }
                 catch (Exception ex)
                 {
                     _logger.LogWarning(ex, "Failed to close FMM process {ProcessId}", process.Id);
+                }
+                finally
+                {
+                    process.Dispose();
                 }
             }
         }
@@ -632,7 +635,7 @@ public class FmmService : IFmmService
 
             var encoding = hasBom
                 ? new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)
-                : Encoding.UTF8;
+                : new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
 
             await File.WriteAllTextAsync(fmmJsonPath, updatedJson, encoding);
             
@@ -791,7 +794,7 @@ public class FmmService : IFmmService
                 
                 var encoding = hasBom
                     ? new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)
-                    : Encoding.UTF8;
+                    : new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
 
                 await File.WriteAllTextAsync(fmmJsonPath, updatedJson, encoding); 
                 progressReporter.Report("FMM mods updated.");
@@ -877,7 +880,7 @@ public class FmmService : IFmmService
 
             var encoding = hasBom
                 ? new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)
-                : Encoding.UTF8;
+                : new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
 
             await File.WriteAllTextAsync(fmmJsonPath, updatedJson, encoding);
             _logger.LogInformation("Cleared AppliedMods for FMM profile {ProfileName} ({GameKey}) without deleting mod files", targetProfileName, gameKey);
@@ -907,7 +910,8 @@ public class FmmService : IFmmService
             {
                 UseShellExecute = true 
             };
-            Process.Start(startInfo);
+            // The returned handle is not needed, so it is released at once; FMM keeps running.
+            Process.Start(startInfo)?.Dispose();
             return true;
         }
         catch (Exception ex)

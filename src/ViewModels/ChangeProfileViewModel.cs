@@ -11,6 +11,8 @@ using FCModHub.Services;
 using ReactiveUI;
 using System.Reactive.Linq;
 using System.Diagnostics.CodeAnalysis;
+using DynamicData;
+using DynamicData.Binding;
 
 
 
@@ -85,10 +87,11 @@ public class ChangeProfileViewModel : ViewModelBase
         });
 
         // Define the CanExecute IObservable<bool> for RefreshActiveProfilesCommand
-        IObservable<bool> canRefreshProfiles = this.WhenAnyValue(
-            x => x.AvailableProfiles, // Trigger when collection reference changes
-            selector: _ => AvailableProfiles.Any(p => p.IsSelected && !string.IsNullOrWhiteSpace(p.Profile.SourcePath)) // Check if any profile is selected AND HAS A SOURCE PATH
-        );
+        // Re-evaluated whenever the list is reloaded or a profile's IsSelected changes.
+        IObservable<bool> canRefreshProfiles = AvailableProfiles.ToObservableChangeSet()
+            .AutoRefresh(p => p.IsSelected)
+            .ToCollection()
+            .Select(profiles => profiles.Any(p => p.IsSelected && !string.IsNullOrWhiteSpace(p.Profile.SourcePath))); // Check if any profile is selected AND HAS A SOURCE PATH
 
         // This check repeats the predicate in the refresh method's filter. If one changes, the
         // other must change with it.

@@ -42,6 +42,10 @@ namespace FCModHub.ViewModels
         // Counts catalogue loads. LoadPreset's own load and the SelectedProfile subscription's can
         // overlap, and a load that a newer one overtook drops its result, so entries are listed once.
         private int _catalogueLoadVersion;
+        // The profile whose catalogue was loaded last. The SelectedProfile subscription skips it, so
+        // a direct load (LoadPreset, smart search) is not cleared and repeated, nor is the smart
+        // search modder filter set after it.
+        private ProfileDisplay? _catalogueProfile;
         private GameplayRecipeEditorContext? _gameplayRecipeContext;
 
         // Properties
@@ -490,7 +494,7 @@ namespace FCModHub.ViewModels
             // Merge relevant triggers with proper subscription handler
             Observable.Merge(
                 throttledSearchText.Select(_ => Unit.Default),
-                throttledProfileChanges.SelectMany(_ => Observable.FromAsync(LoadModOptionsForSelectedProfileAsync)).Select(_ => Unit.Default),
+                throttledProfileChanges.Where(profile => profile != _catalogueProfile).SelectMany(_ => Observable.FromAsync(LoadModOptionsForSelectedProfileAsync)).Select(_ => Unit.Default),
                 availableOptionsCollectionChanged,
                 currentOptionsCollectionChanged
             )
@@ -1492,6 +1496,7 @@ namespace FCModHub.ViewModels
                 return;
             }
             
+            _catalogueProfile = SelectedProfile;
             // The modder filter and status message belong to the previous catalogue.
             ClearSmartSearchContext();
 

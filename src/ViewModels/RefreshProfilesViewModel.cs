@@ -7,6 +7,8 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using DynamicData;
+using DynamicData.Binding;
 using FCModHub.Models;
 using FCModHub.Services;
 using Microsoft.Extensions.Logging;
@@ -99,9 +101,11 @@ public class RefreshProfilesViewModel : ViewModelBase
             ProfilesToRefresh.Add(vm);
         }
 
-        var canRefresh = this.WhenAnyValue(
-            x => x.IsRefreshing,
-            (refreshing) => !refreshing && ProfilesToRefresh.Any(p => p.IsSelected));
+        // Re-evaluated whenever IsRefreshing or a row's IsSelected changes.
+        var canRefresh = this.WhenAnyValue(x => x.IsRefreshing)
+            .CombineLatest(
+                ProfilesToRefresh.ToObservableChangeSet().AutoRefresh(p => p.IsSelected).ToCollection(),
+                (refreshing, rows) => !refreshing && rows.Any(p => p.IsSelected));
 
         CloseDialogInteraction = new Interaction<Unit, Unit>();
 
@@ -253,7 +257,20 @@ public class RefreshProfilesViewModel : ViewModelBase
         });
 
         // Run refresh
-        var results = await _profileService.RefreshMultipleProfilesAsync(profiles, progress);
+        IEnumerable<RefreshResult> results;
+        try
+        {
+            results = await _profileService.RefreshMultipleProfilesAsync(profiles, progress);
+        }
+        catch (Exception ex)
+        {
+            // A failed batch ends the refresh so the dialog's commands work again.
+            _isProcessingComplete = true;
+            StatusMessage = $"Refresh failed: {ex.Message}";
+            _logger.LogError(ex, "Error refreshing {Count} profiles", profiles.Count);
+            IsRefreshing = false;
+            return;
+        }
 
         _isProcessingComplete = true;
 
@@ -373,9 +390,14 @@ public class RefreshProfilesViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
+            // Once the refresh has returned, the profile was refreshed from, and saved with, the
+            // chosen folder (or already rolled back), so only a refresh that threw is rolled back.
+            if (!_isProcessingComplete)
+            {
+                profileViewModel.Profile.SourcePath = originalSourcePath;
+                profileViewModel.RefreshSourcePath();
+            }
             _isProcessingComplete = true;
-            profileViewModel.Profile.SourcePath = originalSourcePath;
-            profileViewModel.RefreshSourcePath();
             profileViewModel.RefreshStatus = $"✗ {ex.Message}";
             profileViewModel.IsRefreshSuccess = false;
             StatusMessage = $"{profileViewModel.DisplayName} refresh failed";

@@ -151,9 +151,10 @@ public partial class MainWindow : Window
                 logger?.LogInformation("Primary selection failed, trying fallback strategies");
                 
                 // Primary selection failed, try fallback methods
-				var found = vm.PresetList.FirstOrDefault(p => p.StartsWith(originalPresetName, StringComparison.OrdinalIgnoreCase) || p.StartsWith(result.Name ?? "", StringComparison.OrdinalIgnoreCase));
+				var found = vm.PresetList.FirstOrDefault(p => (!string.IsNullOrEmpty(originalPresetName) && p.StartsWith(originalPresetName, StringComparison.OrdinalIgnoreCase)) || (!string.IsNullOrEmpty(result.Name) && p.StartsWith(result.Name, StringComparison.OrdinalIgnoreCase)));
 				// An entry matching the original name is just as acceptable as one matching the
-				// saved name; the earliest entry matching either wins.
+				// saved name; the earliest entry matching either wins. An empty name (a new preset
+				// has no original name) matches nothing.
 				if (!string.IsNullOrEmpty(found))
 				{
 					vm.SelectedPreset = found;

@@ -175,11 +175,11 @@ public partial class MainWindow : Window
             return;
 
         _sharingSubscriptions.Add(vm.SharePresetByCodeCommand
-            .Subscribe(async _ => await ShowSharePresetByCodeAsync(vm)));
+            .Subscribe(async _ => await RunExperimentalDialogAsync(vm, () => ShowSharePresetByCodeAsync(vm))));
         _sharingSubscriptions.Add(vm.ImportPresetByCodeCommand
-            .Subscribe(async _ => await ShowImportPresetByCodeAsync(vm)));
+            .Subscribe(async _ => await RunExperimentalDialogAsync(vm, () => ShowImportPresetByCodeAsync(vm))));
         _sharingSubscriptions.Add(vm.MySharedCodesCommand
-            .Subscribe(async _ => await ShowMySharedCodesAsync()));
+            .Subscribe(async _ => await RunExperimentalDialogAsync(vm, ShowMySharedCodesAsync)));
     }
 
     /// <summary>
@@ -373,10 +373,13 @@ public partial class MainWindow : Window
             !gameplayBuilderGate.IsEnabled ||
             gameplayBuilderGate.Generation != generation)
         {
+            dialog.Close();
             return;
         }
         catch (Exception ex)
         {
+            // The dialog is already shown, so it is closed instead of staying open half set up.
+            dialog.Close();
             logger?.LogWarning(
                 "The Gameplay Recipes screen could not be opened ({ExceptionType}).",
                 ex.GetType().Name);

@@ -168,4 +168,37 @@ public sealed class ProfileDialogTests : IDisposable
         Assert.Equal(v3, SavedProfile("Alpha").SourcePath);
         Assert.Equal([v2], SavedProfile("Alpha").SourcePathHistory);
     }
+
+    [Fact]
+    public async Task RefreshButtons_FollowWhichProfilesAreTicked()
+    {
+        var (provider, main) = await StartAsync(MakeSource("A", "Kits/Home.fifamod"));
+        using var _ = provider;
+        using var __ = main;
+        var vm = provider.GetRequiredService<ChangeProfileViewModel>();
+        static bool Enabled(System.Windows.Input.ICommand command) => command.CanExecute(null);
+        var alpha = vm.AvailableProfiles[0];
+        var seen = new List<bool> { Enabled(vm.RefreshActiveProfilesCommand) };
+        alpha.IsSelected = false;
+        seen.Add(Enabled(vm.RefreshActiveProfilesCommand));
+        vm.AvailableProfiles[1].IsSelected = true; // Beta has no source folder to refresh from
+        seen.Add(Enabled(vm.RefreshActiveProfilesCommand));
+        alpha.IsSelected = true;
+        seen.Add(Enabled(vm.RefreshActiveProfilesCommand));
+        Assert.Equal([true, false, false, true], seen);
+
+        seen.Clear();
+        vm.ShowRefreshDialogInteraction.RegisterHandler(async ctx =>
+        {
+            var refresh = ctx.Input;
+            seen.Add(Enabled(refresh.RefreshSelectedCommand));
+            await refresh.DeselectAllCommand.Execute();
+            seen.Add(Enabled(refresh.RefreshSelectedCommand));
+            refresh.ProfilesToRefresh[0].IsSelected = true;
+            seen.Add(Enabled(refresh.RefreshSelectedCommand));
+            ctx.SetOutput(Unit.Default);
+        });
+        await vm.RefreshActiveProfilesCommand.Execute();
+        Assert.Equal([true, false, true], seen);
+    }
 }

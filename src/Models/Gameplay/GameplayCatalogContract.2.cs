@@ -29,13 +29,13 @@ internal static class GameplayCatalogContract
     /// Each pattern has a 100 ms timeout, and callers check length before matching, so matching
     /// time stays bounded.
     /// </summary>
-    private static readonly Regex SlugPattern = new("^[a-z0-9]+(?:-[a-z0-9]+)*$", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
+    private static readonly Regex SlugPattern = new(@"^[a-z0-9]+(?:-[a-z0-9]+)*\z", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
     /// <summary>
     /// Needs at least one '/', e.g. "ab/x-1"; segments are lowercase alphanumerics joined by single
     /// '-', '_' or '.'.
     /// </summary>
-    private static readonly Regex NamespacedIdPattern = new("^[a-z0-9]+(?:[-_.][a-z0-9]+)*(?:/[a-z0-9]+(?:[-_.][a-z0-9]+)*)+$", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
-    private static readonly Regex Sha256Pattern = new("^[0-9a-f]{64}$", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
+    private static readonly Regex NamespacedIdPattern = new(@"^[a-z0-9]+(?:[-_.][a-z0-9]+)*(?:/[a-z0-9]+(?:[-_.][a-z0-9]+)*)+\z", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
+    private static readonly Regex Sha256Pattern = new(@"^[0-9a-f]{64}\z", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
 
     internal static JsonSerializerOptions JsonOptions { get; } = CreateJsonOptions();
 

@@ -61,7 +61,7 @@ public sealed record GameplayCurrentRelease
     /// </summary>
     [JsonPropertyName("size_bytes")]
     [JsonRequired]
-    public int SizeBytes { get; init; }
+    public long SizeBytes { get; init; }
 
     /// <summary>
     /// Gets the publication timestamp in UTC.

@@ -31,6 +31,20 @@ public sealed class GameplayRecipeEditorGuard
     {
         ArgumentNullException.ThrowIfNull(editedPreset);
         ArgumentNullException.ThrowIfNull(context);
+        // A context without a loaded release, recipe or resolution cannot be checked, so the save
+        // is blocked by the result rather than by an exception.
+        if (context.Release is null || context.Recipe is null || context.LatestResolution is null)
+        {
+            return new GameplayRecipeEditorGuardResult(
+                new GameplayRecipeValidationResult(new[]
+                {
+                    new GameplayValidationIssue(
+                        "editor_context_incomplete",
+                        GameplayValidationSeverity.Blocked,
+                        "No gameplay release or recipe is loaded for this preset.")
+                }),
+                Array.Empty<GameplayPresetRowIdentity>());
+        }
 
         var identities = new List<GameplayPresetRowIdentity>(editedPreset.Options.Count);
         var guardIssues = new List<GameplayValidationIssue>();

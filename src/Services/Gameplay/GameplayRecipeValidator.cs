@@ -329,16 +329,17 @@ public sealed class GameplayRecipeValidator : IGameplayRecipeValidator
     }
 
     /// <summary>
-    /// A null selector never qualifies. An OptionIds list qualifies if at least one listed id is a
-    /// base or preset_bundle option of this release.
+    /// A null selector never qualifies. As in Matches, an OptionIds list takes precedence over Role:
+    /// it qualifies if at least one listed id is a base or preset_bundle option of this release.
     /// </summary>
     private static bool SelectorCanChooseFoundation(
         GameplaySelector? selector,
         IReadOnlyDictionary<string, GameplayOption> options) =>
-        selector?.Role is "base" or "preset_bundle" ||
-        selector?.OptionIds?.Any(optionId =>
-            options.TryGetValue(optionId, out var option) &&
-            option.Role is "base" or "preset_bundle") == true;
+        selector?.OptionIds is null
+            ? selector?.Role is "base" or "preset_bundle"
+            : selector.OptionIds.Any(optionId =>
+                options.TryGetValue(optionId, out var option) &&
+                option.Role is "base" or "preset_bundle");
 
     private static void ValidateCardinality(
         GameplayRule rule,

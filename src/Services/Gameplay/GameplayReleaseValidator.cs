@@ -349,7 +349,8 @@ internal static class GameplayReleaseValidator
                 ValidateText(tuning.Advice, 2000, "tuning.advice", true);
                 // The target must be another recipe in the same release, and the two must differ
                 // according to HasChanges.
-                if (!recipes.TryGetValue(tuning.TargetRecipeId, out var target) ||
+                if (tuning.TargetRecipeId is null ||
+                    !recipes.TryGetValue(tuning.TargetRecipeId, out var target) ||
                     target.RecipeId == recipe.RecipeId)
                 {
                     throw Invalid("tuning.target_recipe_id", "must reference a different complete recipe");

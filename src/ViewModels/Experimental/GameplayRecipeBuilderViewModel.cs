@@ -616,13 +616,15 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         var operation = BeginOperation(CancellationToken.None, true);
         ErrorMessage = string.Empty;
         StatusMessage = string.Empty;
+        var previousSummary = VerificationSummary;
         VerificationSummary = "Checking…";
         try
         {
             var resolution = await _resolver.ResolveAsync(release, recipe, profileChoice.Profile, operation.Cancellation.Token);
             if (!operation.IsCurrent() || SelectedRecipe?.Recipe != recipe || SelectedProfile != profileChoice) return;
-            _existingRowIdentities = await RevalidateExistingBindingsAsync(profileChoice.Profile, operation.Cancellation.Token);
+            var existingRowIdentities = await RevalidateExistingBindingsAsync(profileChoice.Profile, operation.Cancellation.Token);
             if (!operation.IsCurrent()) return;
+            _existingRowIdentities = existingRowIdentities;
 
             var catalog = await _catalogueService.GetIndexAsync(profileChoice.Profile, operation.Cancellation.Token);
             if (!operation.IsCurrent()) return;
@@ -649,7 +651,13 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         }
         catch (OperationCanceledException) when (operation.Cancellation.IsCancellationRequested)
         {
-            if (operation.IsCurrent()) StatusMessage = "Verification canceled.";
+            // IsCurrent fails once the token is cancelled, so a cancel of this still-newest
+            // operation is recognised by its token source.
+            if (!_disposed && ReferenceEquals(_activeOperation, operation.Cancellation))
+            {
+                StatusMessage = "Verification canceled.";
+                VerificationSummary = previousSummary;
+            }
         }
         catch (Exception)
         {
@@ -683,8 +691,9 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         {
             var resolution = await _resolver.ResolveAsync(release, recipe, profileChoice.Profile, operation.Cancellation.Token);
             if (!operation.IsCurrent() || SelectedRecipe?.Recipe != recipe || SelectedProfile != profileChoice) return null;
-            _existingRowIdentities = await RevalidateExistingBindingsAsync(profileChoice.Profile, operation.Cancellation.Token);
+            var existingRowIdentities = await RevalidateExistingBindingsAsync(profileChoice.Profile, operation.Cancellation.Token);
             if (!operation.IsCurrent()) return null;
+            _existingRowIdentities = existingRowIdentities;
             var catalog = await _catalogueService.GetIndexAsync(profileChoice.Profile, operation.Cancellation.Token);
             if (!operation.IsCurrent()) return null;
             _selectedCreatorCatalogueNames = catalog.Items
@@ -976,6 +985,8 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
         try { await _clipboard.SetTextAsync(text).ConfigureAwait(true); }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
+            // A pending reset from an earlier copy is cancelled so it cannot replace this label.
+            _copyChecklistReset?.Cancel();
             CopyChecklistLabel = "Copy failed";
             return;
         }
