@@ -633,9 +633,7 @@ public class FmmService : IFmmService
             var options = new JsonSerializerOptions { WriteIndented = true };
             string updatedJson = JsonSerializer.Serialize(fmmData, options);
 
-            var encoding = hasBom
-                ? new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)
-                : new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
+            var encoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: hasBom);
 
             await File.WriteAllTextAsync(fmmJsonPath, updatedJson, encoding);
             
@@ -792,9 +790,7 @@ public class FmmService : IFmmService
                 var options = new JsonSerializerOptions { WriteIndented = true };
                 string updatedJson = JsonSerializer.Serialize(fmmData, options); 
                 
-                var encoding = hasBom
-                    ? new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)
-                    : new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
+                var encoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: hasBom);
 
                 await File.WriteAllTextAsync(fmmJsonPath, updatedJson, encoding); 
                 progressReporter.Report("FMM mods updated.");
@@ -878,9 +874,7 @@ public class FmmService : IFmmService
             var options = new JsonSerializerOptions { WriteIndented = true };
             string updatedJson = JsonSerializer.Serialize(fmmData, options);
 
-            var encoding = hasBom
-                ? new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)
-                : new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
+            var encoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: hasBom);
 
             await File.WriteAllTextAsync(fmmJsonPath, updatedJson, encoding);
             _logger.LogInformation("Cleared AppliedMods for FMM profile {ProfileName} ({GameKey}) without deleting mod files", targetProfileName, gameKey);
