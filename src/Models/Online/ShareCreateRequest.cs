@@ -7,7 +7,7 @@ namespace FCModHub.Models.Online;
 /// </summary>
 public sealed record ShareCreateRequest
 {
-    [JsonPropertyName("schema_version")]   [JsonRequired] public required int SchemaVersion { get; init; } = 1;
+    [JsonPropertyName("schema_version")]   [JsonRequired] public required int SchemaVersion { get; init; } = SharingContract.SchemaVersion;
     [JsonPropertyName("operation_id")]     [JsonRequired] public required Guid OperationId { get; init; }
     [JsonPropertyName("revocation_hash")]  [JsonRequired] public required string RevocationHash { get; init; } = string.Empty;
     /// <summary>

@@ -7,7 +7,7 @@ namespace FCModHub.Models.Online;
 /// </summary>
 public sealed record ShareReceipt
 {
-    [JsonPropertyName("schema_version")] [JsonRequired] public required int SchemaVersion { get; init; } = 1;
+    [JsonPropertyName("schema_version")] [JsonRequired] public required int SchemaVersion { get; init; } = SharingContract.SchemaVersion;
     [JsonPropertyName("code")]           [JsonRequired] public required string Code { get; init; } = string.Empty;
     /// <summary>
     /// Both times must be ISO 8601 strings; other date formats make deserialization throw.

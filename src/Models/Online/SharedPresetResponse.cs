@@ -5,7 +5,7 @@ namespace FCModHub.Models.Online;
 /// <summary>Response when resolving a share code.</summary>
 public sealed record SharedPresetResponse
 {
-    [JsonPropertyName("schema_version")] [JsonRequired] public required int SchemaVersion { get; init; } = 1;
+    [JsonPropertyName("schema_version")] [JsonRequired] public required int SchemaVersion { get; init; } = SharingContract.SchemaVersion;
     [JsonPropertyName("code")]           [JsonRequired] public required string Code { get; init; } = string.Empty;
     [JsonPropertyName("created_at")]     [JsonRequired] public required DateTimeOffset CreatedAt { get; init; }
     [JsonPropertyName("expires_at")]     [JsonRequired] public required DateTimeOffset ExpiresAt { get; init; }

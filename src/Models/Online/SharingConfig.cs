@@ -15,7 +15,7 @@ public sealed record SharingConfig
     /// </summary>
     [JsonPropertyName("schema_version")]
     [JsonRequired]
-    public int SchemaVersion { get; init; } = 1;
+    public int SchemaVersion { get; init; } = SharingContract.SchemaVersion;
 
     [JsonPropertyName("environment")]
     [JsonRequired]
@@ -36,13 +36,13 @@ public sealed record SharingConfig
     /// </summary>
     [JsonPropertyName("ttl_seconds")]
     [JsonRequired]
-    public int TtlSeconds { get; init; } = 2592000;
+    public int TtlSeconds { get; init; } = SharingContract.TtlSeconds;
 
     [JsonPropertyName("max_upload_bytes")]
     [JsonRequired]
-    public int MaxUploadBytes { get; init; } = 65536;
+    public int MaxUploadBytes { get; init; } = SharingContract.MaxUploadBytes;
 
     [JsonPropertyName("max_options")]
     [JsonRequired]
-    public int MaxOptions { get; init; } = 500;
+    public int MaxOptions { get; init; } = SharingContract.MaxOptions;
 }

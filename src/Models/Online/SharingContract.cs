@@ -142,16 +142,16 @@ public static class SharingContract
         for (int index = 0; index < preset.Options.Count; ++index)
         {
             SharedModOptionV1? option = preset.Options[index];
-            string code = $"preset.options[{index}]";
+            string field = $"preset.options[{index}]";
             if (option is null)
             {
-                throw Invalid(code, "must be an object");
+                throw Invalid(field, "must be an object");
             }
 
-            ValidateText(option.Name, 512, code + ".name", singleLine: true, nonblank: true);
-            ValidateText(option.Comment, 4_000, code + ".comment");
-            ValidateText(option.Tag, 512, code + ".tag");
-            ValidateText(option.Modder, 512, code + ".modder", nullable: true);
+            ValidateText(option.Name, 512, field + ".name", singleLine: true, nonblank: true);
+            ValidateText(option.Comment, 4_000, field + ".comment");
+            ValidateText(option.Tag, 512, field + ".tag");
+            ValidateText(option.Modder, 512, field + ".modder", nullable: true);
         }
     }
 
