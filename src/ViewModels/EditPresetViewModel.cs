@@ -315,21 +315,21 @@ namespace FCModHub.ViewModels
                 var itemsToAdd = SelectedAvailableOptionsFromListBox.OfType<ModOption>().ToList();
                 if (itemsToAdd.Any())
                 {
-                    int portableInsertionIndex = GetPresetInsertionIndex();
-                    var existingProxyModNames = new HashSet<string>(
+                    int insertionIndex = GetPresetInsertionIndex();
+                    var existingModNames = new HashSet<string>(
                         CurrentPresetOptions.Where(opt => !opt.IsSeparator).Select(opt => opt.Name));
                     
                     bool changed = false;
                     foreach (var opt in itemsToAdd)
                     {
-                        if (opt.Separator || !existingProxyModNames.Contains(opt.Name))
+                        if (opt.Separator || !existingModNames.Contains(opt.Name))
                         {
                             var newPresetOption = CreatePresetOptionCopy(opt);
-                            CurrentPresetOptions.Insert(portableInsertionIndex, new ModOptionViewModel(newPresetOption));
+                            CurrentPresetOptions.Insert(insertionIndex, new ModOptionViewModel(newPresetOption));
                             // Advancing the index keeps the added items in order instead of
                             // stacking each one above the previous.
-                            portableInsertionIndex++;
-                            existingProxyModNames.Add(opt.Name);
+                            insertionIndex++;
+                            existingModNames.Add(opt.Name);
                             changed = true;
                         }
                     }
