@@ -240,7 +240,7 @@ namespace FCModHub.ViewModels
         /// </summary>
         public ReactiveCommand<(ModOptionViewModel DraggedItem, int TargetIndex), Unit> MoveOptionCommand =>
             _moveOptionCommand ??= ReactiveCommand.Create<(ModOptionViewModel, int)>(
-                x => MoveOption(x.Item1, x.Item2), null, null);
+                x => MoveOption(x.Item1, x.Item2));
 
         public ReactiveCommand<Unit, Unit> MoveOptionUpCommand { get; }
         public ReactiveCommand<Unit, Unit> MoveOptionDownCommand { get; }
@@ -1423,7 +1423,7 @@ namespace FCModHub.ViewModels
                 {
                     CurrentPresetOptions.Add(new ModOptionViewModel(opt));
                 }
-                UpdatePriorityNumbers(); // Assigns PriorityNumber and IsEvenRow to ViewModels
+                UpdatePriorityNumbers(); // Assigns PriorityNumber to ViewModels
             }
 
             AvailableProfiles.Clear();
