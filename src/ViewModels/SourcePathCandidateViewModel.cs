@@ -76,7 +76,6 @@ namespace FCModHub.ViewModels
 
         private static string FormatEvidence(SourcePathCandidate candidate)
         {
-            _ = candidate.Method;
             return candidate.Evidence;
         }
     }
