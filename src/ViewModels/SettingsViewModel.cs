@@ -796,8 +796,7 @@ public class SettingsViewModel : ViewModelBase
 
             // A false result and an exception both leave saveSucceeded false, so the finally block
             // rolls back in either case.
-            var saved = await _settingsService.TrySaveSettingsAsync();
-            saveSucceeded = saved;
+            saveSucceeded = await _settingsService.TrySaveSettingsAsync();
 
             if (saveSucceeded)
             {
