@@ -131,7 +131,6 @@ public class ChangeProfileViewModel : ViewModelBase
             _logger.LogWarning("HandleProfileSelectionAttemptAsync called with null profileVM.");
             return;
         }
-        Profile? profileDataToConfigure = profileVM.Profile; // profileVM.Profile is Profile model
 
         // The IsSelected property on profileVM is toggled by UI binding (e.g. CheckBox)
         // before this method is called.
@@ -162,8 +161,8 @@ public class ChangeProfileViewModel : ViewModelBase
                 else
                 {
                     // Not auto-configured, and configuration is still required. Show dialog.
-                    var profileVMLogger = _loggerFactory.CreateLogger<ConfigureProfileViewModel>();
-                    var configureVM = new ConfigureProfileViewModel(profileVMLogger, _profileService, _catalogueService, _squadFileService, _sourcePathResolutionService, _sourceSignatureService, profileDataToConfigure);
+                    var configureVMLogger = _loggerFactory.CreateLogger<ConfigureProfileViewModel>();
+                    var configureVM = new ConfigureProfileViewModel(configureVMLogger, _profileService, _catalogueService, _squadFileService, _sourcePathResolutionService, _sourceSignatureService, profileVM.Profile);
                     
                     try
                     {
