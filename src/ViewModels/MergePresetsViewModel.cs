@@ -249,7 +249,7 @@ namespace FCModHub.ViewModels
                 .DistinctUntilChanged();
 
             // Set up reactive subscription for AvailablePresets changes
-            var initTrigger = Observable.FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler,
+            var availablePresetsTrigger = Observable.FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler,
                     System.Collections.Specialized.NotifyCollectionChangedEventArgs>(
                     h => AvailablePresets.CollectionChanged += h,
                     h => AvailablePresets.CollectionChanged -= h)
@@ -266,9 +266,9 @@ namespace FCModHub.ViewModels
                 .StartWith(Unit.Default);
 
             // Combine all triggers and update filtered presets
-            var updateTrigger = Observable.Merge(
+            var filterSubscription = Observable.Merge(
                     searchTextTrigger.Select(_ => Unit.Default),
-                    initTrigger,
+                    availablePresetsTrigger,
                     mergeTrigger)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ =>
@@ -292,7 +292,7 @@ namespace FCModHub.ViewModels
 
             // Tied to _disposables, so Dispose detaches the CollectionChanged handlers and the
             // search subscription.
-            updateTrigger.DisposeWith(_disposables);
+            filterSubscription.DisposeWith(_disposables);
         }
 
         /// <summary>
