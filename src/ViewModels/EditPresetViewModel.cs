@@ -240,7 +240,7 @@ namespace FCModHub.ViewModels
         /// </summary>
         public ReactiveCommand<(ModOptionViewModel DraggedItem, int TargetIndex), Unit> MoveOptionCommand =>
             _moveOptionCommand ??= ReactiveCommand.Create<(ModOptionViewModel, int)>(
-                x => MoveOption(x.Item1, x.Item2), null, null);
+                x => MoveOption(x.Item1, x.Item2));
 
         public ReactiveCommand<Unit, Unit> MoveOptionUpCommand { get; }
         public ReactiveCommand<Unit, Unit> MoveOptionDownCommand { get; }
@@ -315,21 +315,21 @@ namespace FCModHub.ViewModels
                 var itemsToAdd = SelectedAvailableOptionsFromListBox.OfType<ModOption>().ToList();
                 if (itemsToAdd.Any())
                 {
-                    int portableInsertionIndex = GetPresetInsertionIndex();
-                    var existingProxyModNames = new HashSet<string>(
+                    int insertionIndex = GetPresetInsertionIndex();
+                    var existingModNames = new HashSet<string>(
                         CurrentPresetOptions.Where(opt => !opt.IsSeparator).Select(opt => opt.Name));
                     
                     bool changed = false;
                     foreach (var opt in itemsToAdd)
                     {
-                        if (opt.Separator || !existingProxyModNames.Contains(opt.Name))
+                        if (opt.Separator || !existingModNames.Contains(opt.Name))
                         {
                             var newPresetOption = CreatePresetOptionCopy(opt);
-                            CurrentPresetOptions.Insert(portableInsertionIndex, new ModOptionViewModel(newPresetOption));
+                            CurrentPresetOptions.Insert(insertionIndex, new ModOptionViewModel(newPresetOption));
                             // Advancing the index keeps the added items in order instead of
                             // stacking each one above the previous.
-                            portableInsertionIndex++;
-                            existingProxyModNames.Add(opt.Name);
+                            insertionIndex++;
+                            existingModNames.Add(opt.Name);
                             changed = true;
                         }
                     }
@@ -1423,7 +1423,7 @@ namespace FCModHub.ViewModels
                 {
                     CurrentPresetOptions.Add(new ModOptionViewModel(opt));
                 }
-                UpdatePriorityNumbers(); // Assigns PriorityNumber and IsEvenRow to ViewModels
+                UpdatePriorityNumbers(); // Assigns PriorityNumber to ViewModels
             }
 
             AvailableProfiles.Clear();
