@@ -130,14 +130,14 @@ public sealed class GameplayRecipeEditorGuard
                 // A path failure keeps the binding and reports a Blocked issue. Other failed checks
                 // drop the binding with a Warning. A verified file from another release keeps its
                 // binding with a Warning.
-                var removeInvalidOwnership = current.Status == GameplayRecipeFileStatus.InvalidRelativePath;
-                if (!removeInvalidOwnership && !current.IsVerified)
+                var invalidRelativePath = current.Status == GameplayRecipeFileStatus.InvalidRelativePath;
+                if (!invalidRelativePath && !current.IsVerified)
                 {
                     row.RecipeBinding = null;
                 }
                 guardIssues.Add(new GameplayValidationIssue(
                     "editor_binding_unverified",
-                    removeInvalidOwnership
+                    invalidRelativePath
                         ? GameplayValidationSeverity.Blocked
                         : GameplayValidationSeverity.Warning,
                     matchesLoadedRelease
