@@ -24,12 +24,12 @@ internal sealed record UpdateRelease(string Version, string File, long Size, str
             ?? throw new InvalidDataException("Missing update manifest.");
         // True when any field fails: for version "1.2.3" the file must be exactly
         // "FCModHub-1.2.3-Setup.exe", and the hash must be 64 lowercase hex characters.
-        var well = !TryParseVersion(manifest.Version, out _)
+        var malformed = !TryParseVersion(manifest.Version, out _)
             || manifest.File != Prefix + manifest.Version + Suffix
             || manifest.Size is <= 0 or > MaxInstallerSize
             || manifest.Sha256?.Length != 64 || !manifest.Sha256.All(char.IsAsciiHexDigitLower)
             || string.IsNullOrEmpty(manifest.Signature);
-        if (well) throw new InvalidDataException("Invalid update manifest.");
+        if (malformed) throw new InvalidDataException("Invalid update manifest.");
         // Signed text is the fields in this order, each ending in "\n". Invariant formatting keeps
         // Size free of separators. Changing the format invalidates every published signature.
         var canonical = FormattableString.Invariant(
