@@ -116,7 +116,7 @@ internal sealed class UpdateClient(HttpClient http, Uri feed, byte[] publisherKe
         {
             var name = Path.GetFileName(path);
             if (UpdateRelease.TryParseVersion(
-                    name["FCModHub-".Length..^"-Setup.exe".Length], out var version) &&
+                    name[UpdateRelease.Prefix.Length..^UpdateRelease.Suffix.Length], out var version) &&
                 version <= installed)
             {
                 try
