@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
+using FCModHub.Models.Gameplay;
 using FCModHub.Services.Online;
 
 namespace FCModHub.Services.Gameplay;
@@ -43,7 +44,7 @@ public sealed class GameplayCatalogClient : IGameplayCatalogClient, IDisposable
 
     public Task<GameplayContentResponse>
         GetIndexAsync(string? etag = null, CancellationToken cancellationToken = default) =>
-        SendAsync("v2/gameplay/index", 256 * 1024, etag, null, cancellationToken);
+        SendAsync("v2/gameplay/index", GameplayCatalogContract.MaxIndexBytes, etag, null, cancellationToken);
 
     public Task<GameplayContentResponse>
         GetReleaseAsync(string relativeUrl, string expectedSha256, string? etag = null,
@@ -56,7 +57,7 @@ public sealed class GameplayCatalogClient : IGameplayCatalogClient, IDisposable
             throw Error("invalid_release_url", "The gameplay release URL does not match its content digest.");
         // The leading slash is removed so the route resolves under the base address path instead
         // of replacing it.
-        return SendAsync(relativeUrl.TrimStart('/'), 4 * 1024 * 1024,
+        return SendAsync(relativeUrl.TrimStart('/'), GameplayCatalogContract.MaxReleaseBytes,
                          etag, expectedSha256, cancellationToken);
     }
 
