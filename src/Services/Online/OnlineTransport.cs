@@ -72,7 +72,7 @@ public sealed class OnlineTransport : IOnlineTransport, IDisposable
             return OnlineResult<T>.Failure(addressError);
 
         // The limit is 64 * 1024 = 65536 bytes.
-        if (request.JsonBody?.Length > 64 * 1024)
+        if (request.JsonBody?.Length > SharingContract.MaxUploadBytes)
             return OnlineResult<T>.Failure(OnlineErrorCode.PayloadTooLarge, "The upload exceeds the 64 KiB limit.");
 
         var body = request.JsonBody?.ToArray();

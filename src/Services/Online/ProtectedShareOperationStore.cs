@@ -204,7 +204,7 @@ public sealed class ProtectedShareOperationStore : IShareOperationStore
             if (operation == null || operation.OperationId == Guid.Empty || !ids.Add(operation.OperationId)
                 || !OnlineServiceAddress.Parse(operation.Origin).IsSuccess
                 || operation.PreparedAt == default || operation.UploadSnapshot == null
-                || operation.UploadSnapshot.Length > 65536
+                || operation.UploadSnapshot.Length > SharingContract.MaxUploadBytes
                 || operation.RevocationSecret == null || operation.RevocationSecret.Length != 43
                 || operation.RevocationSecret.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '-' && c != '_'))
                 throw new ShareStoreException();
