@@ -65,7 +65,6 @@ public sealed class GameplayReleaseProvider : IGameplayReleaseProvider
                 var response = await _client.GetPreferredIndexAsync(
                     cached?.ETag ?? _catalogEtag,
                     token).ConfigureAwait(false);
-                byte[]? bytes;
                 GameplayCatalogLoadResult result;
                 if (response.NotModified)
                 {
@@ -85,10 +84,9 @@ public sealed class GameplayReleaseProvider : IGameplayReleaseProvider
                     // checked before they are parsed or cached.
                     VerifyIndexEtag(response.Body, response.ETag);
                     var index = GameplayCatalogContract.Deserialize(response.Body);
-                    bytes = response.Body;
                     // A failed cache write does not fail the load. It only surfaces as a warning
                     // code.
-                    var warning = await TryWriteIndexAsync(bytes, response.ETag, token).ConfigureAwait(false);
+                    var warning = await TryWriteIndexAsync(response.Body, response.ETag, token).ConfigureAwait(false);
                     result = new GameplayCatalogLoadResult(
                         index,
                         GameplayDataSource.Online,
