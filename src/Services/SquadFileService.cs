@@ -39,9 +39,9 @@ public class SquadFileService : ISquadFileService
 
             // FindSquadFilesAsync returns an empty list on a missing directory or error, so both
             // end up as "No squad files found."
-            var squadFilesList = await FindSquadFilesAsync(sourceDir);
+            var squadFilePaths = await FindSquadFilesAsync(sourceDir);
 
-            if (squadFilesList.Count == 0)
+            if (squadFilePaths.Count == 0)
             {
                 _logger.LogInformation("No squad files found in directory: {SourceDir}", sourceDir);
                 progress?.Report("No squad files found.");
@@ -49,7 +49,7 @@ public class SquadFileService : ISquadFileService
             }
 
             // Convert file paths to SquadFile objects
-            foreach (var filePath in squadFilesList)
+            foreach (var filePath in squadFilePaths)
             {
                 var fileName = Path.GetFileName(filePath);
                 var directory = Path.GetDirectoryName(filePath);
@@ -58,14 +58,14 @@ public class SquadFileService : ISquadFileService
                 var relativePath = Path.GetRelativePath(sourceDir, filePath).Replace('\\', '/');
                 var category = BuildCategory(sourceDir, directory);
 
-                var publishableFile = new SquadFile
+                var squadFile = new SquadFile
                 {
                     Name = fileName,
                     Path = relativePath,
                     Category = category
                 };
 
-                squadFiles.Add(publishableFile);
+                squadFiles.Add(squadFile);
                 _logger.LogInformation("Indexed squad file: {FileName} at {RelativePath}", fileName, relativePath);
             }
             
