@@ -429,8 +429,8 @@ public class FmmService : IFmmService
     /// </summary>
     private async Task<bool> ValidateProfileAsync(string jsonPath, string? profileName, IProgress<string> progress)
     {
-        var json = JsonNode.Parse(await File.ReadAllTextAsync(jsonPath))?["Profiles"]?[_game.FmmKey]?.AsArray();
-        if (json?.Any(profile =>
+        var profiles = JsonNode.Parse(await File.ReadAllTextAsync(jsonPath))?["Profiles"]?[_game.FmmKey]?.AsArray();
+        if (profiles?.Any(profile =>
                 !string.IsNullOrWhiteSpace(profile?["Name"]?.GetValue<string>()) &&
                 (profileName is null ||
                  string.Equals(profile?["Name"]?.GetValue<string>(), profileName, StringComparison.Ordinal))) == true)
