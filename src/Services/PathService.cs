@@ -50,15 +50,15 @@ namespace FCModHub.Services
         {
             // A game without bundled templates is normal, and nothing is seeded for it.
             if (!Directory.Exists(templates)) return;
-            foreach (string d in Directory.EnumerateDirectories(templates))
+            foreach (string templateDir in Directory.EnumerateDirectories(templates))
             {
                 // Only one level of template subfolders is copied, and files nested deeper are
                 // ignored.
-                string dir = Path.Combine(ProfilesDir, Path.GetFileName(d));
+                string dir = Path.Combine(ProfilesDir, Path.GetFileName(templateDir));
                 Directory.CreateDirectory(dir);
-                foreach (string f in Directory.EnumerateFiles(d))
+                foreach (string templateFile in Directory.EnumerateFiles(templateDir))
                 {
-                    string dest = Path.Combine(dir, Path.GetFileName(f));
+                    string dest = Path.Combine(dir, Path.GetFileName(templateFile));
                     // Existing files are never overwritten. Seeding runs on every open but only
                     // fills gaps, so user edits survive.
                     if (!File.Exists(dest))
@@ -68,7 +68,7 @@ namespace FCModHub.Services
                         string tmpDest = dest + "." + Guid.NewGuid().ToString("N") + ".tmp";
                         try
                         {
-                            File.Copy(f, tmpDest);
+                            File.Copy(templateFile, tmpDest);
                             File.Move(tmpDest, dest);
                         }
                         catch (IOException) when (File.Exists(dest))
