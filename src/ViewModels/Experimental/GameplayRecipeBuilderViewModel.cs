@@ -102,7 +102,7 @@ public sealed class GameplayRecipeBuilderViewModel : ViewModelBase, IDisposable
     public bool HasSettingsFootnote => !string.IsNullOrEmpty(SettingsFootnote);
     public string SettingsChecklistText => string.Join(Environment.NewLine,
         Settings.Select(setting => setting.Label + ": " + setting.Value));
-    private string _copyChecklistLabel = "Copy checklist";
+    private string _copyChecklistLabel = CopyChecklistIdleLabel;
     public string CopyChecklistLabel
     {
         get => _copyChecklistLabel;

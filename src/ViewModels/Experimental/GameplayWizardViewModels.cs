@@ -83,12 +83,12 @@ public sealed class GameplayRecipeEntryViewModel : ViewModelBase
         {
             // Assigning false to a required entry becomes true. The value is then unchanged, so no
             // notification and no SelectionChanged event fire.
-            var enabled = IsRequired || value;
-            if (_isSelected == enabled)
+            var selected = IsRequired || value;
+            if (_isSelected == selected)
                 return;
 
             // SelectionChanged is raised only after a real change, so listeners never see repeats.
-            this.RaiseAndSetIfChanged(ref _isSelected, enabled);
+            this.RaiseAndSetIfChanged(ref _isSelected, selected);
             SelectionChanged?.Invoke(this, EventArgs.Empty);
         }
     }
