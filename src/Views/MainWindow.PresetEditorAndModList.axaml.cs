@@ -127,7 +127,7 @@ public partial class MainWindow : Window
             {
                 // If the sender is not a Border holding a mod, the panel toggles for the current
                 // selection.
-                if (sender is Avalonia.Controls.Border && ((Avalonia.Controls.Border)sender).DataContext is ModOptionViewModel modVm)
+                if (sender is Avalonia.Controls.Border border && border.DataContext is ModOptionViewModel modVm)
                 {
                     vm.SelectedMod = modVm;
                 }
