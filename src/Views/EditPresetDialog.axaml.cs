@@ -128,8 +128,7 @@ public partial class EditPresetDialog : ReactiveWindow<EditPresetViewModel>, IDi
             // vm.SeparatorLabel, not the text box, so an empty or whitespace label skips the command.
             if (DataContext is EditPresetViewModel vm)
             {
-                var separatorTextBox = sender as TextBox;
-                if (separatorTextBox != null && !string.IsNullOrWhiteSpace(vm.SeparatorLabel))
+                if (sender is TextBox && !string.IsNullOrWhiteSpace(vm.SeparatorLabel))
                 {
                     vm.ApplySeparatorLabelCommand.Execute(null);
                 }

@@ -112,8 +112,7 @@ public partial class MainWindow : Window
             {
                 // Last resort: select whatever is first. The status leaves out "selected" because
                 // this may not be the merged preset.
-                var first = vm.PresetList.First();
-                vm.SelectedPreset = first;
+                vm.SelectedPreset = vm.PresetList.First();
                 vm.StatusText = $"Preset '{result.Name}' merged successfully.";
             }
             else
@@ -162,8 +161,7 @@ public partial class MainWindow : Window
 				}
 				else if (vm.PresetList.Any())
 				{
-					var first = vm.PresetList.First();
-					vm.SelectedPreset = first;
+					vm.SelectedPreset = vm.PresetList.First();
 					vm.StatusText = $"Preset '{result.Name}' saved successfully.";
 				}
 				else
