@@ -27,7 +27,7 @@ namespace FCModHub.Views
             // parts of the row still hit the border and reach the handler.
             var root = new Border
             {
-                Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+                Background = new ImmutableSolidColorBrush(Colors.Transparent),
                 Padding = new Thickness(3)
             };
             root.PointerPressed += ModItem_PointerPressed;
