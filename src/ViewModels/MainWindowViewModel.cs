@@ -418,7 +418,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
     /// </summary>
     public string GetUniqueVersionedPresetName(string presetName) =>
         NextVersionedPresetName(presetName,
-            name => File.Exists(Path.Combine(_pathService.PresetsDir, name.ToSafeFileName() + ".json")));
+            name => File.Exists(PresetFilePath(name.ToSafeFileName())));
 
     /// <summary>
     /// A trailing " (Vn)" is stripped and counting starts at n+1, or at 1 when there is none;
@@ -646,8 +646,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         IsBusy = true;
         try
         {
-            var preset = await _presetLibraryService.LoadPresetAsync(
-                Path.Combine(_pathService.PresetsDir, presetName + ".json"));
+            var preset = await _presetLibraryService.LoadPresetAsync(PresetFilePath(presetName));
             if (version != _presetLoadVersion)
                 return;
             if (preset is null)
@@ -690,6 +689,12 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
                 IsBusy = false;
         }
     }
+
+    /// <summary>
+    /// The file of a preset list entry: PresetsDir/&lt;entry&gt;.json.
+    /// </summary>
+    private string PresetFilePath(string presetFileName) =>
+        Path.Combine(_pathService.PresetsDir, presetFileName + ".json");
 
     private Task<FmmProfileDiscoveryResult> DiscoverFmmProfilesAsync() =>
         _fmmProfileDiscoveryService.DiscoverProfilesAsync(_settingsService.Settings.FifaModManagerExecutablePath);
@@ -734,8 +739,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            var preset = await _presetLibraryService.LoadPresetAsync(
-                Path.Combine(_pathService.PresetsDir, presetName + ".json"));
+            var preset = await _presetLibraryService.LoadPresetAsync(PresetFilePath(presetName));
             if (preset is null || string.Equals(preset.TargetFmmProfile, fmmProfile, StringComparison.Ordinal))
                 return;
             preset.TargetFmmProfile = fmmProfile;
@@ -847,7 +851,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
 
         try
         {
-            await _fileSystemService.DeleteFileAsync(Path.Combine(_pathService.PresetsDir, presetName + ".json"));
+            await _fileSystemService.DeleteFileAsync(PresetFilePath(presetName));
             await _presetLibraryService.DeleteRecipeBindingsAsync(presetName);
             await RefreshPresetListAndSelectAsync(presetName);
             StatusText = $"Preset '{presetName}' deleted.";
@@ -939,8 +943,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            var preset = await _presetLibraryService.LoadPresetAsync(
-                Path.Combine(_pathService.PresetsDir, presetName + ".json"));
+            var preset = await _presetLibraryService.LoadPresetAsync(PresetFilePath(presetName));
             if (preset is null)
             {
                 StatusText = $"Preset '{presetName}' was not found.";
